@@ -1,5 +1,3 @@
-using static Calcpad.Core.Settings.Rendering;
-
 namespace Calcpad.Core;
 
 /// <summary>

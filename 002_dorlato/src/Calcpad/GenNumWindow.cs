@@ -208,6 +208,61 @@ namespace calcPad
 
 
 		//=============================
+		// constructor: fonts, brushes,
+		// sizes and key bitmaps; the
+		// key size is the size of the
+		// bitmap of a normal key
+		//=============================
+		protected CustomNumWindow(ImageList lstImages)
+		{
+			imglstButtonIcon = lstImages;
+			gnHiResFactor = dorlatoUtil.HiResFactor;
+
+			fntNumber = new Font("Tahoma", 10, FontStyle.Bold);
+			fntCaption = new Font("Tahoma", 8, FontStyle.Regular);
+			brsNumber = new SolidBrush(Color.Black);
+			brsCaption = new SolidBrush(Color.White);
+			brsCaptionBack = new SolidBrush(SystemColors.ActiveCaption);
+			penBorder = new Pen(Color.DimGray);
+
+			// icons are drawn white on the caption bar,
+			// black on the keys and on a pressed
+			// caption button
+			imgAttributes = new ImageAttributes();
+			imgAttributes.SetColorMatrix(IconColorMatrix(1));
+			imgAttributesBlack = new ImageAttributes();
+			imgAttributesBlack.SetColorMatrix(IconColorMatrix(0));
+
+			gnButtonIconWidth = imglstButtonIcon.ImageSize.Width;
+			gnButtonIconHeight = imglstButtonIcon.ImageSize.Height;
+			gnTopButtonSpace = 2 * gnHiResFactor;
+			gnBarHeight = gnButtonIconHeight + 2 * gnTopButtonSpace;
+			gnButtonSpace = 2 * gnHiResFactor;
+			gnMargin = 3 * gnHiResFactor;
+
+			gptCurButton = new Point(-1, -1);
+			gptOldCurButton = new Point(-1, -1);
+			gnPressedToolButtonID = -1;
+
+			LoadBitmaps(gnHiResFactor > 1);
+			gnButtonWidth = lstBitmap[0].Width;
+			gnButtonHeight = lstBitmap[0].Height;
+		}
+
+		// keeps each pixel's alpha and gives it
+		// the colour fColor (0 = black, 1 = white)
+		private static ColorMatrix IconColorMatrix(float fColor)
+		{
+			return new ColorMatrix(new float[][] {
+				new float[] { 0, 0, 0, 0, 0 },
+				new float[] { 0, 0, 0, 0, 0 },
+				new float[] { 0, 0, 0, 0, 0 },
+				new float[] { 0, 0, 0, 1, 0 },
+				new float[] { fColor, fColor, fColor, 0, 1 } });
+		}
+
+
+		//=============================
 		// destructor
 		// (dispose fonts and pens) 
 		//=============================
@@ -321,6 +376,57 @@ namespace calcPad
 		// 'streamline' drawing
 		protected override void OnPaintBackground(PaintEventArgs e)
 		{
+		}
+
+		protected delegate void DrawButtonHandler(int nButtonCol, int nButtonRow, Graphics gfx);
+
+		//=================================
+		// draw the whole window into
+		// imgContent: the caption bar
+		// with nBarButtons buttons (0 none,
+		// 1 close, 2 close and min/max),
+		// then every key; the second cell
+		// of a double key holds the same
+		// text as the cell left of it or
+		// above it and is drawn with that
+		//=================================
+		protected void DrawContent(int nBarButtons, DrawButtonHandler pDrawButton)
+		{
+			// the base constructor loads the bitmaps
+			// before there is a size or a key
+			if (imgContent == null || gasButtonText == null) { return; }
+
+			Graphics g = Graphics.FromImage(imgContent);
+			g.Clear(BackColor);
+			if (nBarButtons > 0)
+			{
+				g.FillRectangle(brsCaptionBack, 0, 0, Width, gnBarHeight);
+				rectCloseButton = new Rectangle(Width - gnTopButtonSpace - gnButtonIconWidth, gnTopButtonSpace,
+					gnButtonIconWidth, gnButtonIconHeight);
+				g.DrawImage(imglstButtonIcon.Images[13], rectCloseButton, 0, 0,
+					gnButtonIconWidth, gnButtonIconHeight, GraphicsUnit.Pixel, imgAttributes);
+			}
+			if (nBarButtons > 1)
+			{
+				rectMinMaxButton = new Rectangle(rectCloseButton.Left - gnTopButtonSpace - gnButtonIconWidth, gnTopButtonSpace,
+					gnButtonIconWidth, gnButtonIconHeight);
+				g.DrawImage(imglstButtonIcon.Images[gyIsMinimized ? 10 : 9], rectMinMaxButton, 0, 0,
+					gnButtonIconWidth, gnButtonIconHeight, GraphicsUnit.Pixel, imgAttributes);
+			}
+
+			for (int y = 0; y < BUTTON_ROWS; y++)
+			{
+				for (int x = 0; x < BUTTON_COLS; x++)
+				{
+					int nIndex = y * BUTTON_COLS + x;
+					if (x > 0 && gasButtonText[nIndex] == gasButtonText[nIndex - 1]) { continue; }
+					if (y > 0 && gasButtonText[nIndex] == gasButtonText[nIndex - BUTTON_COLS]) { continue; }
+					pDrawButton(x, y, g);
+				}
+			}
+
+			g.DrawRectangle(penBorder, 0, 0, Width - 1, Height - 1);
+			g.Dispose();
 		}
 
 		// paint button images
@@ -536,6 +642,50 @@ namespace calcPad
 		//======================================
 		// override some control events
 		//======================================
+		protected override void CreateButtonImage()
+		{
+			DrawContent(2, new DrawButtonHandler(DrawButton));
+		}
+
+		protected override void OnMouseDown(MouseEventArgs e)
+		{
+			gnPressedToolButtonID = -1;
+
+			// close and min/max are pressed like in
+			// the other pads, the rest of the caption
+			// bar starts moving the window
+			gptCurButton = CoordToButton(e.X, e.Y);
+			if (dorlatoUtil.IsPointInRectangle(e.X, e.Y, rectCloseButton))
+			{
+				gnPressedToolButtonID = BUTTON_CLOSE;
+				Graphics g = CreateGraphics();
+				g.FillRectangle(brsCaptionBack, rectCloseButton);
+				g.DrawImage(imglstButtonIcon.Images[13],
+					rectCloseButton, 0, 0,
+					gnButtonIconWidth, gnButtonIconHeight,
+					GraphicsUnit.Pixel, imgAttributesBlack);
+				g.Dispose();
+			}
+			else if (dorlatoUtil.IsPointInRectangle(e.X, e.Y, rectMinMaxButton))
+			{
+				gnPressedToolButtonID = BUTTON_MINMAX;
+				Graphics g = CreateGraphics();
+				g.FillRectangle(brsCaptionBack, rectMinMaxButton);
+				g.DrawImage(imglstButtonIcon.Images[gyIsMinimized ? 10 : 9],
+					rectMinMaxButton, 0, 0,
+					gnButtonIconWidth, gnButtonIconHeight,
+					GraphicsUnit.Pixel, imgAttributesBlack);
+				g.Dispose();
+			}
+			else if (e.Y < gnBarHeight)
+			{
+				gyMoveWindow = true;
+				gyMaximizeAfterWindowMove = false;
+				gptOldMouseCoord = new Point(e.X, e.Y);
+			}
+			else if (gptCurButton.X >= 0) { DrawButton(gptCurButton.X, gptCurButton.Y); }
+		}
+
 		protected override void OnMouseMove(MouseEventArgs e)
 		{
 
@@ -816,6 +966,12 @@ namespace calcPad
 		}
 
 
+		protected override void CreateButtonImage()
+		{
+			DrawContent(0, new DrawButtonHandler(DrawButton));
+		}
+
+
 		//======================================
 		// override some control events
 		//======================================
@@ -1040,6 +1196,12 @@ namespace calcPad
 					(int)(nTop + (nBtnHeight - (int)(size.Height)) / 2 + nPressedMargin));
 			}
 
+		}
+
+
+		protected override void CreateButtonImage()
+		{
+			DrawContent(1, new DrawButtonHandler(DrawButton));
 		}
 
 

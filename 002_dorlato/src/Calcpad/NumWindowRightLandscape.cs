@@ -191,6 +191,11 @@ namespace calcPad
 			}
 		}
 
+		protected override void CreateButtonImage()
+		{
+			DrawContent(1, new DrawButtonHandler(DrawButton));
+		}
+
 		protected override void OnMouseDown(MouseEventArgs e)
 		{
 			gnPressedToolButtonID = -1;

@@ -147,6 +147,14 @@ namespace calcPad
 			chkClickSound.Checked = Config.ClickSound;
 		}
 
+		/// <summary>
+		/// The client area above the tool bar, which on the device sat outside the client area.
+		/// </summary>
+		private new Rectangle ClientRectangle
+		{
+			get { return new Rectangle(0, 0, base.ClientRectangle.Width, base.ClientRectangle.Height - barOptions.Height); }
+		}
+
 		protected override void Dispose( bool disposing )
 		{
 			// Releases the native tooltip handle made in the constructor.
@@ -176,6 +184,7 @@ namespace calcPad
 			this.barOptions.Buttons.Add(this.btnOK);
 			this.barOptions.Buttons.Add(this.btnCancel);
 			this.barOptions.ButtonClick += new System.Windows.Forms.ToolBarButtonClickEventHandler(this.barOptions_ButtonClick);
+			this.barOptions.Dock = System.Windows.Forms.DockStyle.Bottom;
 			this.tabOptions.Controls.Add(this.pagOptions);
 			this.tabOptions.Controls.Add(this.pagPreview);
 			this.tabOptions.SelectedIndex = 0;

@@ -94,6 +94,14 @@ namespace calcPad
 
 		protected override void Dispose (bool disposing) { base.Dispose(disposing); }
 
+		/// <summary>
+		/// The client area above the tool bar, where the editor and the pads are laid out.
+		/// </summary>
+		private new Rectangle ClientRectangle
+		{
+			get { return new Rectangle(0, 0, base.ClientRectangle.Width, base.ClientRectangle.Height - barMain.Height); }
+		}
+
 		#endregion
 
 		#region Form and Control Layout
@@ -203,6 +211,8 @@ namespace calcPad
 			this.barMain.Buttons.Add(this.btnOpResult);
 			this.barMain.Buttons.Add(this.btnBackspace);
 			this.barMain.ButtonClick += new ToolBarButtonClickEventHandler(this.barMain_ButtonClick);
+			// On the device the tool bar sat in the menu bar at the bottom, outside the client area.
+			this.barMain.Dock = DockStyle.Bottom;
 			// 
 			// mnuClipboard
 			// 
@@ -363,6 +373,8 @@ namespace calcPad
 			// 
 			this.Controls.Add(this.barMain);
 			this.MaximizeBox = false;
+			// On the device the window filled the screen.
+			this.WindowState = FormWindowState.Maximized;
 			this.Text = "calcPad";
 			this.Resize += new EventHandler(this.frmMain_Resize);
 			this.GotFocus += new EventHandler(this.frmMain_GotFocus);

@@ -258,11 +258,12 @@ namespace dorlato
 			this.barRegForm.Buttons.Add(this.btnCancel);
 			this.barRegForm.Buttons.Add(this.btnClear);
 			this.barRegForm.ButtonClick += new System.Windows.Forms.ToolBarButtonClickEventHandler(this.barRegForm_ButtonClick);
+			this.barRegForm.Dock = System.Windows.Forms.DockStyle.Bottom;
 			//
 			// btnTrialVersion
 			//
 			this.btnTrialVersion.Location = new System.Drawing.Point(16, 136);
-			this.btnTrialVersion.Size = new System.Drawing.Size(100, 20);
+			this.btnTrialVersion.Size = new System.Drawing.Size(100, 24);
 			this.btnTrialVersion.Text = "Trial Version";
 			this.btnTrialVersion.Click += new System.EventHandler(this.btnTrialVersion_Click);
 			//

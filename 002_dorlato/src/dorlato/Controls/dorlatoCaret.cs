@@ -48,6 +48,17 @@ namespace dorlato.Controls
         [DllImport("coredll.dll", CharSet = CharSet.Unicode)]
         public static extern IntPtr GetFocus();
 
+        // --- Constructor
+
+        /// <summary>
+        /// A caret nHeight pixels high that blinks at the system's rate; Create makes it.
+        /// </summary>
+        public dorlatoCaret(int nHeight)
+        {
+            gnHeight = nHeight;
+            gnBlinkTime = GetCaretBlinkTime();
+        }
+
         // --- Destructor
 
         ~dorlatoCaret()

@@ -8,6 +8,8 @@ using System.Text;
 namespace dorlato.Controls {
     public partial class dorlatoEdit : Control {
         private const int IGNORE_AFTER_EQUAL_CHAR = 1000;
+        // Columns the horizontal scroll bar reaches.
+        private const int MAX_LINE_LENGTH = 1000;
 
         private char[] NEW_LINE = new char[] {'\r', '\n'};
 
@@ -55,6 +57,52 @@ namespace dorlato.Controls {
         // --- Constructor & Destructor ---
 
         public dorlatoEdit() : this(10, false, 2, 10, true) {
+        }
+
+        /// <summary>
+        /// An empty tape in calc mode. The control starts at its default size, because resizing
+        /// needs the font metrics and the font metrics need room for the scroll bars.
+        /// </summary>
+        public dorlatoEdit(int nFontSize, bool yFontBold, int nDecimals, int nFeed, bool yShowPercentValues) {
+            gnHiResFactor = dorlatoUtil.HiResFactor;
+
+            scrVert = new VScrollBar();
+            scrVert.ValueChanged += new EventHandler(scrVert_ValueChanged);
+            scrHoriz = new HScrollBar();
+            scrHoriz.Maximum = MAX_LINE_LENGTH;
+            scrHoriz.ValueChanged += new EventHandler(scrHoriz_ValueChanged);
+            Controls.Add(scrVert);
+            Controls.Add(scrHoriz);
+
+            lstLine = new ArrayList();
+            LineAdd();
+
+            gxBrushTextBlack = new SolidBrush(Color.Black);
+            gxBrushTextRed = new SolidBrush(Color.Red);
+            gxBrushTextGreen = new SolidBrush(Color.Green);
+            gxBrushGray = new SolidBrush(Color.LightGray);
+            gxBrushBackground = new SolidBrush(Color.White);
+            gxBrushSelBackground = new SolidBrush(Color.LightSkyBlue);
+            gfxTextMeasure = CreateGraphics();
+
+            gyCalcPadMode = true;
+            gyReCalcOnMoveCaret = true;
+            gyFormatCurrentLine = true;
+            SelClear(false);
+            // No "=" was handled yet, so no character is dropped.
+            gnEqualCharPressTime = Environment.TickCount - IGNORE_AFTER_EQUAL_CHAR;
+
+            Feed = nFeed;
+            Decimals = nDecimals;
+            ShowPercentValues = yShowPercentValues;
+            SetFontStyle(nFontSize, yFontBold);
+            imgContent = new Bitmap(ClientSize.Width, ClientSize.Height);
+        }
+
+        protected override Size DefaultSize {
+            get {
+                return new Size(240, 240);
+            }
         }
 
         ~dorlatoEdit() {

@@ -19,6 +19,13 @@ namespace dorlato.Math
 	}
 	#endregion
 
+	/// <summary>
+	/// A math symbol, the result of an evaluated function.
+	/// </summary>
+	public class Symbol
+	{
+	}
+
 	#region delegates
 	/// <summary>
 	/// Resolves a named function with its arguments to a result symbol.
