@@ -3,6 +3,7 @@ namespace dorlato.Controls
 using System;
 using System.Windows.Forms;
 using System.Text;
+using System.Globalization;
 
 	// dorlatoCalcLine defines a logical line with value and operator etc.
 
@@ -273,14 +274,13 @@ using System.Text;
 				if (KeyIsOperator(Text[i]))
 				{
 					Operator = Text[i];
-					// After an operator, skips ahead to the first digit, so a decimal point typed
-					// straight after the operator is passed over.
+					// After an operator, skips ahead to the first digit or decimal point.
 					do
 						i++;
-						while (i < Length && (Text[i] < '0' || Text[i] > '9'));
+						while (i < Length && (Text[i] < '0' || Text[i] > '9') && Text[i] != '.' && Text[i] != ',');
 					break;
 				}
-				else if (Text[i] >= '0' && Text[i] <= '9')
+				else if ((Text[i] >= '0' && Text[i] <= '9') || Text[i] == '.' || Text[i] == ',')
 				break;
 		
 			// this is the number
@@ -315,10 +315,10 @@ using System.Text;
 			// set the value property
 			try
 			{
-				// Number holds only digits, '.' and ',', so a bad mix such as "1.2.3" makes Parse
-				// throw and the value falls back to 0; setting Value also marks the line as a
-				// number again.
-				Value = double.Parse(Number);
+				// Number holds only digits, '.' and ',', both read as the decimal mark whatever the
+				// culture, so a bad mix such as "1.2.3" makes Parse throw and the value falls back
+				// to 0; setting Value also marks the line as a number again.
+				Value = double.Parse(Number.Replace(',', '.'), CultureInfo.InvariantCulture);
 			}
 			catch (Exception)
 			{

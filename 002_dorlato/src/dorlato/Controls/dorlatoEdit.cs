@@ -491,14 +491,14 @@ namespace dorlato.Controls {
 
         public bool LoadFromFile(string sFileName) {
             bool yRet = false;
+            // The mode follows the ".cpd" extension; it is set while the old lines still stand,
+            // because switching calc mode on works on the caret line.
+            CalcPadMode =(dorlatoUtil.ExtractFileExt(sFileName) == ".cpd");
             lstLine.Clear();
             gnCaretCol = 0;
             gnCaretLine = 0;
             SelClear();
             try {
-                // The mode follows the ".cpd" extension; setting it here, before loading,
-                // calculates on the still-empty list.
-                CalcPadMode =(dorlatoUtil.ExtractFileExt(sFileName) == ".cpd");
                 using (System.IO.StreamReader oRead = new System.IO.StreamReader(sFileName)) {
                     string sLine;
                     while ((sLine = oRead.ReadLine()) != null) {
@@ -795,7 +795,9 @@ namespace dorlato.Controls {
                 case Keys.End:
                     if (e.Shift) {
                         gptSelEnd.Y = CaretLine; 
-                        gptSelEnd.X = CaretCol;
+                        // MoveCaret clamps the caret to the line's end only below, so the end of
+                        // the selection is clamped here (Shift+Down into a shorter line).
+                        gptSelEnd.X = System.Math.Min(CaretCol, LineCurrent.Length);
                         SelDraw(nLastLine);
                     } else {
                         if (SelAvail) {
@@ -1009,7 +1011,7 @@ namespace dorlato.Controls {
 
         protected void JumpToNextWord() {
             if (gnCaretCol == LineCurrent.Length) {
-                if (gnCaretLine < LineCount) {
+                if (gnCaretLine < LineCount - 1) {
                     gnCaretLine ++;
                     gnCaretCol = 0;
                 }
@@ -1250,11 +1252,10 @@ namespace dorlato.Controls {
             if (!CalcPadMode) {
                 return;
             }
-            int nC = LineCount - 1;
             int i = 0;
             // Only runs of two or more number lines are calculated; ReCalc returns the index after
-            // the total it wrote.
-            while (i < nC) {
+            // the total it wrote. The count is read on each pass, since ReCalc inserts lines.
+            while (i < LineCount - 1) {
                 if ((this[i].Type == tLineType.ltNumber) && (this[i + 1].Type == tLineType.ltNumber)) {
                     i = ReCalc(i);
                 } else {
@@ -1318,10 +1319,11 @@ namespace dorlato.Controls {
                             fResult -= xL.PercentValue;
                         } else {
                             d += fResult;
-                            // A "-" line directly under a divider keeps its own sign as the start
-                            // of the next block, since the total above it already holds the sign.
+                            // A "-" line directly under a divider is a negative total that starts
+                            // the next block: its value is negative when just calculated, and its
+                            // magnitude once the line is parsed again.
                             if (nLineIndex-1 > 0 && this[nLineIndex - 1].Type == tLineType.ltDivider) {
-                                fResult = xL.Value;
+                                fResult = -System.Math.Abs(xL.Value);
                             } else {
                                 fResult = -xL.Value;
                             }
