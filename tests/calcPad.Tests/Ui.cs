@@ -73,7 +73,7 @@ namespace calcPad.Tests
 		/// Acts on the first form of the type named sType once it is shown, e.g. by a dialog
 		/// that the test's next action opens; the form is then handled like a user would.
 		/// </summary>
-		public static void WhenShown(string sType, Action<Form> xAction)
+		public static System.Windows.Forms.Timer WhenShown(string sType, Action<Form> xAction)
 		{
 			System.Windows.Forms.Timer xTimer = new System.Windows.Forms.Timer();
 			xTimer.Interval = 50;
@@ -91,6 +91,7 @@ namespace calcPad.Tests
 				}
 			};
 			xTimer.Start();
+			return xTimer;
 		}
 
 		/// <summary>
@@ -118,14 +119,53 @@ namespace calcPad.Tests
 		/// </summary>
 		public static frmMain StartMain(params string[] asArgs)
 		{
+			return StartMain(xReg => Get<Button>(xReg, "btnTrialVersion").PerformClick(), asArgs);
+		}
+
+		/// <summary>
+		/// Starts calcPad; xRegistration handles the registration dialog if it is shown.
+		/// </summary>
+		public static frmMain StartMain(Action<Form> xRegistration, params string[] asArgs)
+		{
 			frmMain xMain = new frmMain(asArgs);
 			bool yActivated = false;
 			xMain.Activated += delegate { yActivated = true; };
-			WhenShown("dorlatoRegForm", xReg => Get<Button>(xReg, "btnTrialVersion").PerformClick());
+			System.Windows.Forms.Timer xWatch = WhenShown("dorlatoRegForm", xRegistration);
 			xMain.Show();
 			WaitFor(() => yActivated);
 			Settle();
+			// a dialog that the activation did not show may not be handled by a later test
+			xWatch.Dispose();
 			return xMain;
+		}
+
+		/// <summary>
+		/// Closes the menu that the next action pops up from xOwner, and tells whether it popped
+		/// up. The menu's own message loop runs what another thread hands to xOwner.
+		/// </summary>
+		public static Func<bool> CloseWhenPoppedUp(Control xOwner, ContextMenu xMenu)
+		{
+			bool yPoppedUp = false;
+			xMenu.Popup += delegate { yPoppedUp = true; };
+			new Thread(delegate()
+			{
+				DateTime dtEnd = DateTime.Now.AddSeconds(10);
+				while (!yPoppedUp && DateTime.Now < dtEnd)
+					Thread.Sleep(50);
+				Thread.Sleep(200);
+				xOwner.BeginInvoke(new MethodInvoker(() => Call(Get<object>(xMenu, "tracker"), "Deactivate")));
+				// the loop ends at the message after the one that closed the menu
+				xOwner.BeginInvoke(new MethodInvoker(() => { }));
+			}).Start();
+			return () => yPoppedUp;
+		}
+
+		/// <summary>
+		/// Clicks a menu item of frmMain through the handler it is joined to.
+		/// </summary>
+		public static void ClickMenu(frmMain xMain, string sItem)
+		{
+			Get<MenuItem>(xMain, sItem).PerformClick();
 		}
 
 		public static dorlatoEdit Editor(frmMain xMain)

@@ -1,0 +1,275 @@
+using System;
+using System.IO;
+using System.Drawing;
+using System.Windows.Forms;
+
+using calcPad;
+using dorlato;
+using dorlato.Controls;
+using Xunit;
+
+namespace calcPad.Tests
+{
+	/// <summary>
+	/// The main window's jobs: registration at the start, tool bar, menus, files and tray icon.
+	/// </summary>
+	public class MainFormTests
+	{
+		private static void Type(dorlatoEdit edt, string sText)
+		{
+			foreach (char c in sText)
+			{
+				if (c == '\n')
+					edt.AddKeyToKeyDownQueue(Keys.Enter);
+				else
+					edt.AddCharToKeyPressQueue(c);
+			}
+		}
+
+		[Fact]
+		public void FirstActivationOfADayAsksForRegistrationAndTrialLetsTheUserIn()
+		{
+			Config.LastProgramActivation = DateTime.Now.AddDays(-1);
+			bool yAsked = false;
+
+			frmMain xMain = Ui.StartMain(delegate(Form xReg)
+			{
+				yAsked = true;
+				Ui.Get<Button>(xReg, "btnTrialVersion").PerformClick();
+			});
+			bool yOpen = xMain.Visible;
+			xMain.Close();
+
+			Assert.True(yAsked);
+			Assert.True(yOpen);
+		}
+
+		[Fact]
+		public void CancelInTheRegistrationAtStartClosesCalcPad()
+		{
+			Config.LastProgramActivation = DateTime.Now.AddDays(-1);
+
+			frmMain xMain = Ui.StartMain(xReg => Ui.PressToolButton(xReg, "barRegForm", "btnCancel"));
+			Ui.Settle();
+
+			Assert.True(xMain.IsDisposed || !xMain.Visible);
+		}
+
+		[Fact]
+		public void InvalidCodeIsRefusedAndTheDialogStays()
+		{
+			Config.LastProgramActivation = DateTime.Now.AddDays(-1);
+			Func<string> sMessage = null;
+			bool yStillOpen = false;
+
+			frmMain xMain = Ui.StartMain(delegate(Form xReg)
+			{
+				for (int i = 1; i <= 8; i++)
+					Ui.Get<TextBox>(xReg, "txtRegCode" + i).Text = "0A1B";
+				sMessage = Ui.AnswerMessageBox(DialogResult.OK);
+				Ui.PressToolButton(xReg, "barRegForm", "btnOK");
+				yStillOpen = xReg.Visible;
+				Ui.Get<Button>(xReg, "btnTrialVersion").PerformClick();
+			});
+			xMain.Close();
+
+			Assert.Equal("The registration code is invalid.", sMessage());
+			Assert.True(yStillOpen);
+			Assert.Equal("", Config.RegCode);
+		}
+
+		[Theory]
+		[InlineData("btnMenuFile", "mnuFile")]
+		[InlineData("btnMenuEdit", "mnuClipboard")]
+		[InlineData("btnSwitchNumPanel", "mnuNumPad")]
+		public void ToolBarButtonOpensItsMenu(string sButton, string sMenu)
+		{
+			frmMain xMain = Ui.StartMain();
+			Func<bool> yPoppedUp = Ui.CloseWhenPoppedUp(xMain, Ui.Get<ContextMenu>(xMain, sMenu));
+
+			Ui.PressToolButton(xMain, "barMain", sButton);
+			xMain.Close();
+
+			Assert.True(yPoppedUp());
+		}
+
+		[Fact]
+		public void ToolBarOperatorsTypeIntoTheEditorAndResultCalculates()
+		{
+			frmMain xMain = Ui.StartMain();
+			dorlatoEdit edt = Ui.Editor(xMain);
+			Ui.ClickMenu(xMain, "mnuFileCalculate");
+			Assert.False(edt.CalcPadMode);
+
+			Type(edt, "12");
+			Ui.PressToolButton(xMain, "barMain", "btnOpMultiply");
+			Type(edt, "3");
+			Ui.PressToolButton(xMain, "barMain", "btnBackspace");
+			Type(edt, "4");
+			Ui.PressToolButton(xMain, "barMain", "btnOpResult");
+			string[] asLines = Ui.Lines(edt);
+			xMain.Close();
+
+			Assert.True(edt.CalcPadMode);
+			Assert.Equal(" +         48.00", asLines[3]);
+		}
+
+		[Fact]
+		public void ToolBarAndEditorShareTheClientArea()
+		{
+			frmMain xMain = Ui.StartMain();
+			ToolBar barMain = Ui.Get<ToolBar>(xMain, "barMain");
+			Rectangle rectEditor = Ui.Editor(xMain).Bounds;
+			xMain.Close();
+
+			Assert.Equal(0, rectEditor.Top);
+			Assert.Equal(barMain.Top, rectEditor.Bottom);
+		}
+
+		[Fact]
+		public void EditMenuCopiesCutsPastesAndDeletesTheSelection()
+		{
+			frmMain xMain = Ui.StartMain();
+			dorlatoEdit edt = Ui.Editor(xMain);
+			Type(edt, "abc def\n");
+
+			Ui.ClickMenu(xMain, "mnuClipSelectAll");
+			Ui.ClickMenu(xMain, "mnuClipCopy");
+			edt.AddKeyToKeyDownQueue(Keys.Control | Keys.End);
+			Ui.ClickMenu(xMain, "mnuClipPaste");
+			Assert.Equal(new string[] { "abc def", "abc def", "" }, Ui.Lines(edt));
+
+			edt.AddKeyToKeyDownQueue(Keys.Up);
+			edt.AddKeyToKeyDownQueue(Keys.Home);
+			edt.AddKeyToKeyDownQueue(Keys.Shift | Keys.End);
+			Ui.ClickMenu(xMain, "mnuClipCut");
+			Assert.Equal(new string[] { "abc def", "", "" }, Ui.Lines(edt));
+			Ui.ClickMenu(xMain, "mnuClipPaste");
+			Assert.Equal(new string[] { "abc def", "abc def", "" }, Ui.Lines(edt));
+
+			edt.AddKeyToKeyDownQueue(Keys.Control | Keys.Home);
+			edt.AddKeyToKeyDownQueue(Keys.Shift | Keys.Control | Keys.Right);
+			Ui.ClickMenu(xMain, "mnuClipDelete");
+			string[] asLines = Ui.Lines(edt);
+			xMain.Close();
+
+			Assert.Equal(new string[] { "def", "abc def", "" }, asLines);
+		}
+
+		[Fact]
+		public void EditMenuOffersOnlyWhatHasSomethingToWorkOn()
+		{
+			frmMain xMain = Ui.StartMain();
+			dorlatoEdit edt = Ui.Editor(xMain);
+			ContextMenu mnuClipboard = Ui.Get<ContextMenu>(xMain, "mnuClipboard");
+			Type(edt, "abc");
+			Ui.Call(mnuClipboard, "OnPopup", EventArgs.Empty);
+			bool yCopyWithoutSelection = Ui.Get<MenuItem>(xMain, "mnuClipCopy").Enabled;
+			bool yClearLine = Ui.Get<MenuItem>(xMain, "mnuClipClearLine").Enabled;
+			edt.AddKeyToKeyDownQueue(Keys.Shift | Keys.Home);
+			Ui.Call(mnuClipboard, "OnPopup", EventArgs.Empty);
+			bool yCopyWithSelection = Ui.Get<MenuItem>(xMain, "mnuClipCopy").Enabled;
+			xMain.Close();
+
+			Assert.False(yCopyWithoutSelection);
+			Assert.True(yClearLine);
+			Assert.True(yCopyWithSelection);
+		}
+
+		[Fact]
+		public void ClearAsksFirstAndClearLineRecalculatesTheBlockBelow()
+		{
+			frmMain xMain = Ui.StartMain();
+			dorlatoEdit edt = Ui.Editor(xMain);
+			Type(edt, "text\n10\n20\n");
+
+			Func<string> sQuestion = Ui.AnswerMessageBox(DialogResult.No);
+			Ui.ClickMenu(xMain, "mnuClipClear");
+			Assert.Equal("Clear the whole tape?", sQuestion());
+			Assert.Equal(6, edt.LineCount);
+
+			edt.AddKeyToKeyDownQueue(Keys.Control | Keys.Home);
+			Ui.ClickMenu(xMain, "mnuClipClearLine");
+			Assert.Equal("", edt[0].ToString());
+			Assert.Equal(" +         30.00", edt[4].ToString());
+
+			Ui.AnswerMessageBox(DialogResult.Yes);
+			Ui.ClickMenu(xMain, "mnuClipClear");
+			int nLines = edt.LineCount;
+			xMain.Close();
+
+			Assert.Equal(1, nLines);
+		}
+
+		[Fact]
+		public void SaveWritesTheTapeAndTheTitleShowsWhetherItIsModified()
+		{
+			string sFile = Path.Combine(Path.GetTempPath(), "save.cpd");
+			File.WriteAllLines(sFile, new string[] { "1", "2" });
+			frmMain xMain = Ui.StartMain(sFile);
+			dorlatoEdit edt = Ui.Editor(xMain);
+			string sTitleOpened = xMain.Text;
+
+			edt.AddKeyToKeyDownQueue(Keys.Control | Keys.End);
+			Type(edt, "\n3\n");
+			string sTitleModified = xMain.Text;
+			Ui.ClickMenu(xMain, "mnuFileSave");
+			string sTitleSaved = xMain.Text;
+			xMain.Close();
+
+			Assert.Equal("calcPad", sTitleOpened);
+			Assert.Equal("calcPad*", sTitleModified);
+			Assert.Equal("calcPad", sTitleSaved);
+			Assert.Equal(" +          6.00", File.ReadAllLines(sFile)[6]);
+		}
+
+		[Fact]
+		public void OpeningATextFileShowsItAsTextAndAMissingFileAnError()
+		{
+			string sFile = Path.Combine(Path.GetTempPath(), "open.txt");
+			File.WriteAllLines(sFile, new string[] { "1", "2" });
+			frmMain xMain = Ui.StartMain();
+			dorlatoEdit edt = Ui.Editor(xMain);
+
+			xMain.OpenFile(sFile);
+			bool yCalcMode = edt.CalcPadMode;
+			bool yChecked = Ui.Get<MenuItem>(xMain, "mnuFileCalculate").Checked;
+			Func<string> sError = Ui.AnswerMessageBox(DialogResult.OK);
+			xMain.OpenFile("missing.cpd");
+			xMain.Close();
+
+			Assert.False(yCalcMode);
+			Assert.False(yChecked);
+			Assert.Equal("Could not read the file\r\nmissing.cpd", sError());
+		}
+
+		[Fact]
+		public void NewAsksToSaveChangesAndClearsTheTape()
+		{
+			frmMain xMain = Ui.StartMain();
+			dorlatoEdit edt = Ui.Editor(xMain);
+			Type(edt, "1\n2\n");
+
+			Func<string> sQuestion = Ui.AnswerMessageBox(DialogResult.No);
+			Ui.ClickMenu(xMain, "mnuFileNew");
+			int nLines = edt.LineCount;
+			xMain.Close();
+
+			Assert.Equal("Save changes?", sQuestion());
+			Assert.Equal(1, nLines);
+		}
+
+		[Fact]
+		public void TrayIconClickBringsTheWindowBack()
+		{
+			frmMain xMain = Ui.StartMain();
+			xMain.WindowState = FormWindowState.Minimized;
+			Ui.Settle();
+
+			NotifyIcon xIcon = Ui.Get<NotifyIcon>(Ui.Get<dorlatoNotifyIcon>(xMain, "icoNotify"), "gxNotifyIcon");
+			Ui.Call(xIcon, "OnClick", EventArgs.Empty);
+			Ui.WaitFor(() => xMain.WindowState != FormWindowState.Minimized);
+			xMain.Close();
+		}
+	}
+}
