@@ -177,8 +177,8 @@ namespace calcPad
 					nButtonIndex = 3;
 
 				gfx.DrawImage(imglstButtonIcon.Images[nButtonIndex],
-						new Rectangle(nLeft + (gnButtonWidth - gnButtonIconWidth) / 2 + nOffset,
-										nTop + (gnButtonHeight - gnButtonIconHeight) / 2 + nOffset,
+						new Rectangle(nLeft + (nWidth - gnButtonIconWidth) / 2 + nOffset,
+										nTop + (nHeight - gnButtonIconHeight) / 2 + nOffset,
 										gnButtonIconWidth, gnButtonIconWidth),
 										0, 0, gnButtonIconWidth, gnButtonIconHeight, GraphicsUnit.Pixel,
 										imgAttributesBlack);       
@@ -187,7 +187,7 @@ namespace calcPad
 			{
 				SizeF sf = gfx.MeasureString(gasButtonText[nButtonIndex], fntNumber);
 				gfx.DrawString(gasButtonText[nButtonIndex], fntNumber, brsNumber,
-					nLeft + (gnButtonWidth - (int)sf.Width) / 2 + nOffset, nTop + (gnButtonHeight - (int)sf.Height) / 2 + nOffset);
+					nLeft + (nWidth - (int)sf.Width) / 2 + nOffset, nTop + (nHeight - (int)sf.Height) / 2 + nOffset);
 			}
 		}
 

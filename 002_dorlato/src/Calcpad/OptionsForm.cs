@@ -278,6 +278,8 @@ namespace calcPad
 			this.pagPreview.Location = new System.Drawing.Point(4, 4);
 			this.pagPreview.Size = new System.Drawing.Size(232, 246);
 			this.pagPreview.Text = "Preview";
+			// the device's screen, with the tool bar below the tab control
+			this.ClientSize = new System.Drawing.Size(240, 272 + this.barOptions.Height);
 			this.Controls.Add(this.tabOptions);
 			this.Controls.Add(this.barOptions);
 			this.Text = "OptionsForm";
