@@ -20,20 +20,6 @@ namespace calcPad.Tests
 			return new dorlatoEdit(10, false, 2, 10, true);
 		}
 
-		/// <summary>
-		/// Types each character as a key press; a line break is the Enter key.
-		/// </summary>
-		private static void Type(dorlatoEdit edt, string sText)
-		{
-			foreach (char c in sText)
-			{
-				if (c == '\n')
-					edt.AddKeyToKeyDownQueue(Keys.Enter);
-				else
-					edt.AddCharToKeyPressQueue(c);
-			}
-		}
-
 		private static string Line(string sOp, string sValue)
 		{
 			return " " + sOp + " " + sValue.PadLeft(13);
@@ -43,7 +29,7 @@ namespace calcPad.Tests
 		public void EnterAfterTwoFiguresAddsDividerAndTotal()
 		{
 			dorlatoEdit edt = NewEditor();
-			Type(edt, "12.5+7.5\n");
+			Ui.Type(edt, "12.5+7.5\n");
 
 			Assert.Equal(new string[] { Line("+", "12.50"), Line("+", "7.50"), " " + new string('-', 15), Line("+", "20.00"), "" }, Ui.Lines(edt));
 			Assert.Equal(4, edt.CaretLine);
@@ -61,7 +47,7 @@ namespace calcPad.Tests
 		public void TotalFollowsTheOperatorRules(string sTape, string sTotal)
 		{
 			dorlatoEdit edt = NewEditor();
-			Type(edt, sTape + "\n");
+			Ui.Type(edt, sTape + "\n");
 
 			dorlatoCalcLine xTotal = edt[edt.CaretLine - 1];
 			Assert.Equal(tLineType.ltNumber, xTotal.Type);
@@ -72,7 +58,7 @@ namespace calcPad.Tests
 		public void NegativeTotalLineCarriesTheMinusAndPercentLinesShowTheirAmount()
 		{
 			dorlatoEdit edt = NewEditor();
-			Type(edt, "5-8\n100+10%\n");
+			Ui.Type(edt, "5-8\n100+10%\n");
 
 			Assert.Equal(Line("-", "3.00"), edt[3].ToString());
 			Assert.Equal('-', edt[3].Operator);
@@ -83,7 +69,7 @@ namespace calcPad.Tests
 		public void CommentAfterAFigureStays()
 		{
 			dorlatoEdit edt = NewEditor();
-			Type(edt, "5 apples\n3\n");
+			Ui.Type(edt, "5 apples\n3\n");
 
 			Assert.Equal(Line("+", "5.00") + " apples", edt[0].ToString());
 			Assert.Equal(" apples", edt[0].Comment);
@@ -95,7 +81,7 @@ namespace calcPad.Tests
 		{
 			dorlatoEdit edt = NewEditor();
 			edt.CalcPadMode = false;
-			Type(edt, "12\n+3\n");
+			Ui.Type(edt, "12\n+3\n");
 
 			Assert.Equal(new string[] { "12", "+3", "" }, Ui.Lines(edt));
 			Assert.Equal(tLineType.ltText, edt[0].Type);
@@ -105,7 +91,7 @@ namespace calcPad.Tests
 		public void DecimalPointBeforeTheFirstDigitCounts()
 		{
 			dorlatoEdit edt = NewEditor();
-			Type(edt, ".5\n+ .25\n");
+			Ui.Type(edt, ".5\n+ .25\n");
 
 			Assert.Equal(0.75, edt[3].Value);
 		}
@@ -120,7 +106,7 @@ namespace calcPad.Tests
 				{
 					Thread.CurrentThread.CurrentCulture = new CultureInfo(sName);
 					dorlatoEdit edt = NewEditor();
-					Type(edt, "1,5\n1.5\n");
+					Ui.Type(edt, "1,5\n1.5\n");
 					Assert.Equal(3.0, edt[3].Value);
 				}
 			}
@@ -134,7 +120,7 @@ namespace calcPad.Tests
 		public void CalculateToggleKeepsTheSignOfANegativeTotalThatStartsTheNextBlock()
 		{
 			dorlatoEdit edt = NewEditor();
-			Type(edt, "5-8\n+1.05\n");
+			Ui.Type(edt, "5-8\n+1.05\n");
 			Assert.Equal(Line("-", "1.95"), edt[6].ToString());
 
 			edt.CalcPadMode = false;
@@ -143,7 +129,7 @@ namespace calcPad.Tests
 			edt.AddKeyToKeyDownQueue(Keys.Up);
 			edt.AddKeyToKeyDownQueue(Keys.Up);
 			edt.AddKeyToKeyDownQueue(Keys.End);
-			Type(edt, "0");
+			Ui.Type(edt, "0");
 			edt.AddKeyToKeyDownQueue(Keys.Down);
 
 			Assert.Equal(Line("+", "1.05"), edt[4].ToString());
@@ -186,7 +172,7 @@ namespace calcPad.Tests
 		{
 			dorlatoEdit edt = NewEditor();
 			edt.CalcPadMode = false;
-			Type(edt, "abc def\nghi");
+			Ui.Type(edt, "abc def\nghi");
 
 			edt.AddKeyToKeyDownQueue(Keys.Control | Keys.Right);
 			Assert.Equal(3, edt.CaretCol);
@@ -212,7 +198,7 @@ namespace calcPad.Tests
 		{
 			dorlatoEdit edt = NewEditor();
 			edt.CalcPadMode = false;
-			Type(edt, "abc\nde");
+			Ui.Type(edt, "abc\nde");
 
 			edt.AddKeyToKeyDownQueue(Keys.Control | Keys.Right);
 
@@ -224,7 +210,7 @@ namespace calcPad.Tests
 		{
 			dorlatoEdit edt = NewEditor();
 			edt.CalcPadMode = false;
-			Type(edt, "ab\ncd\nef");
+			Ui.Type(edt, "ab\ncd\nef");
 
 			edt.AddKeyToKeyDownQueue(Keys.Home);
 			edt.AddKeyToKeyDownQueue(Keys.Back);
@@ -241,7 +227,7 @@ namespace calcPad.Tests
 		{
 			dorlatoEdit edt = NewEditor();
 			edt.CalcPadMode = false;
-			Type(edt, "abcdef\nghijkl");
+			Ui.Type(edt, "abcdef\nghijkl");
 			int nLineHeight = Ui.Get<int>(edt, "gnLineHeight");
 			float fCharWidth = Ui.Get<float>(edt, "gfCharWidth");
 
@@ -257,14 +243,14 @@ namespace calcPad.Tests
 		public void ChangedFigureInACalculationIsRecalculatedWhenTheCaretLeavesIt()
 		{
 			dorlatoEdit edt = NewEditor();
-			Type(edt, "10\n20\n");
+			Ui.Type(edt, "10\n20\n");
 			edt.AddKeyToKeyDownQueue(Keys.Up);
 			edt.AddKeyToKeyDownQueue(Keys.Up);
 			edt.AddKeyToKeyDownQueue(Keys.Up);
 			edt.AddKeyToKeyDownQueue(Keys.End);
 			for (int i = 0; i < 5; i++)
 				edt.AddKeyToKeyDownQueue(Keys.Back);
-			Type(edt, "25");
+			Ui.Type(edt, "25");
 			Assert.Equal(" +         25", edt[1].ToString());
 			Assert.Equal(Line("+", "35.00"), edt[3].ToString());
 

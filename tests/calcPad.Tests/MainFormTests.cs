@@ -15,17 +15,6 @@ namespace calcPad.Tests
 	/// </summary>
 	public class MainFormTests
 	{
-		private static void Type(dorlatoEdit edt, string sText)
-		{
-			foreach (char c in sText)
-			{
-				if (c == '\n')
-					edt.AddKeyToKeyDownQueue(Keys.Enter);
-				else
-					edt.AddCharToKeyPressQueue(c);
-			}
-		}
-
 		[Fact]
 		public void FirstActivationOfADayAsksForRegistrationAndTrialLetsTheUserIn()
 		{
@@ -101,11 +90,11 @@ namespace calcPad.Tests
 			Ui.ClickMenu(xMain, "mnuFileCalculate");
 			Assert.False(edt.CalcPadMode);
 
-			Type(edt, "12");
+			Ui.Type(edt, "12");
 			Ui.PressToolButton(xMain, "barMain", "btnOpMultiply");
-			Type(edt, "3");
+			Ui.Type(edt, "3");
 			Ui.PressToolButton(xMain, "barMain", "btnBackspace");
-			Type(edt, "4");
+			Ui.Type(edt, "4");
 			Ui.PressToolButton(xMain, "barMain", "btnOpResult");
 			string[] asLines = Ui.Lines(edt);
 			xMain.Close();
@@ -131,7 +120,7 @@ namespace calcPad.Tests
 		{
 			frmMain xMain = Ui.StartMain();
 			dorlatoEdit edt = Ui.Editor(xMain);
-			Type(edt, "abc def\n");
+			Ui.Type(edt, "abc def\n");
 
 			Ui.ClickMenu(xMain, "mnuClipSelectAll");
 			Ui.ClickMenu(xMain, "mnuClipCopy");
@@ -162,7 +151,7 @@ namespace calcPad.Tests
 			frmMain xMain = Ui.StartMain();
 			dorlatoEdit edt = Ui.Editor(xMain);
 			ContextMenu mnuClipboard = Ui.Get<ContextMenu>(xMain, "mnuClipboard");
-			Type(edt, "abc");
+			Ui.Type(edt, "abc");
 			Ui.Call(mnuClipboard, "OnPopup", EventArgs.Empty);
 			bool yCopyWithoutSelection = Ui.Get<MenuItem>(xMain, "mnuClipCopy").Enabled;
 			bool yClearLine = Ui.Get<MenuItem>(xMain, "mnuClipClearLine").Enabled;
@@ -181,7 +170,7 @@ namespace calcPad.Tests
 		{
 			frmMain xMain = Ui.StartMain();
 			dorlatoEdit edt = Ui.Editor(xMain);
-			Type(edt, "text\n10\n20\n");
+			Ui.Type(edt, "text\n10\n20\n");
 
 			Func<string> sQuestion = Ui.AnswerMessageBox(DialogResult.No);
 			Ui.ClickMenu(xMain, "mnuClipClear");
@@ -211,7 +200,7 @@ namespace calcPad.Tests
 			string sTitleOpened = xMain.Text;
 
 			edt.AddKeyToKeyDownQueue(Keys.Control | Keys.End);
-			Type(edt, "\n3\n");
+			Ui.Type(edt, "\n3\n");
 			string sTitleModified = xMain.Text;
 			Ui.ClickMenu(xMain, "mnuFileSave");
 			string sTitleSaved = xMain.Text;
@@ -248,7 +237,7 @@ namespace calcPad.Tests
 		{
 			frmMain xMain = Ui.StartMain();
 			dorlatoEdit edt = Ui.Editor(xMain);
-			Type(edt, "1\n2\n");
+			Ui.Type(edt, "1\n2\n");
 
 			Func<string> sQuestion = Ui.AnswerMessageBox(DialogResult.No);
 			Ui.ClickMenu(xMain, "mnuFileNew");

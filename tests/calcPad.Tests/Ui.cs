@@ -174,6 +174,20 @@ namespace calcPad.Tests
 		}
 
 		/// <summary>
+		/// Types each character as a key press; a line break is the Enter key.
+		/// </summary>
+		public static void Type(dorlatoEdit edt, string sText)
+		{
+			foreach (char c in sText)
+			{
+				if (c == '\n')
+					edt.AddKeyToKeyDownQueue(Keys.Enter);
+				else
+					edt.AddCharToKeyPressQueue(c);
+			}
+		}
+
+		/// <summary>
 		/// The tape's lines, trimmed at the end.
 		/// </summary>
 		public static string[] Lines(dorlatoEdit edt)
