@@ -67,6 +67,36 @@ namespace calcPad.Tests
 			Assert.Equal("", Config.RegCode);
 		}
 
+		[Fact]
+		public void ExpiredTrialIsRefusedAtEveryActivation()
+		{
+			string sTrialId = (string)typeof(frmMain).GetField("STR_TRIAL_PROG_ID", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			dorlatoConfig xTrial = new dorlatoConfig(sTrialId);
+			Config.LastProgramActivation = DateTime.Now;
+			xTrial.SetValue("TrialStart", DateTime.Now.AddDays(-30));
+			Func<string> sMessage = null;
+			bool yStillOpen = false;
+			try
+			{
+				frmMain xMain = Ui.StartMain(delegate(Form xReg)
+				{
+					sMessage = Ui.AnswerMessageBox(DialogResult.OK);
+					Ui.Get<Button>(xReg, "btnTrialVersion").PerformClick();
+					yStillOpen = xReg.Visible;
+					Ui.PressToolButton(xReg, "barRegForm", "btnCancel");
+				});
+				Ui.Settle();
+
+				Assert.Equal(dorlatoRegForm.GetRegText("RegTrialExpired"), sMessage());
+				Assert.True(yStillOpen);
+				Assert.True(xMain.IsDisposed || !xMain.Visible);
+			}
+			finally
+			{
+				xTrial.SetValue("TrialStart", DateTime.Now);
+			}
+		}
+
 		[Theory]
 		[InlineData("btnMenuFile", "mnuFile")]
 		[InlineData("btnMenuEdit", "mnuClipboard")]
