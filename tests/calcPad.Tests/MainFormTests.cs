@@ -200,7 +200,7 @@ namespace calcPad.Tests
 		{
 			frmMain xMain = Ui.StartMain();
 			dorlatoEdit edt = Ui.Editor(xMain);
-			Ui.Type(edt, "text\n10\n20\n");
+			Ui.Type(edt, "10+20+30\n");
 
 			Func<string> sQuestion = Ui.AnswerMessageBox(DialogResult.No);
 			Ui.ClickMenu(xMain, "mnuClipClear");
@@ -210,7 +210,7 @@ namespace calcPad.Tests
 			edt.AddKeyToKeyDownQueue(Keys.Control | Keys.Home);
 			Ui.ClickMenu(xMain, "mnuClipClearLine");
 			Assert.Equal("", edt[0].ToString());
-			Assert.Equal(" +         30.00", edt[4].ToString());
+			Assert.Equal(" +         50.00", edt[4].ToString());
 
 			Ui.AnswerMessageBox(DialogResult.Yes);
 			Ui.ClickMenu(xMain, "mnuClipClear");
