@@ -16,9 +16,10 @@ namespace calcPad.Tests
 	public class MainFormTests
 	{
 		[Fact]
-		public void FirstActivationOfADayAsksForRegistrationAndTrialLetsTheUserIn()
+		public void FirstStartOfACalendarDayAsksForRegistrationAndTrialLetsTheUserIn()
 		{
-			Config.LastProgramActivation = DateTime.Now.AddDays(-1);
+			// the same day of the month, a month ago
+			Config.LastProgramActivation = DateTime.Now.AddMonths(-1);
 			bool yAsked = false;
 
 			frmMain xMain = Ui.StartMain(delegate(Form xReg)
@@ -31,6 +32,31 @@ namespace calcPad.Tests
 
 			Assert.True(yAsked);
 			Assert.True(yOpen);
+		}
+
+		/// <summary>
+		/// Without a window manager the window is never activated, so the check must come with
+		/// its first showing, before any activation.
+		/// </summary>
+		[Fact]
+		public void RegistrationIsAskedWhenTheWindowIsFirstShown()
+		{
+			Config.LastProgramActivation = DateTime.Now.AddDays(-1);
+			frmMain xMain = new frmMain(new string[0]);
+			bool yAsked = false;
+			System.Windows.Forms.Timer xWatch = Ui.WhenShown("dorlatoRegForm", delegate(Form xReg)
+			{
+				yAsked = true;
+				Ui.Get<Button>(xReg, "btnTrialVersion").PerformClick();
+			});
+
+			xMain.Show();
+			bool yAskedByShow = yAsked;
+			Ui.WaitFor(() => yAsked);
+			xWatch.Dispose();
+			xMain.Close();
+
+			Assert.True(yAskedByShow);
 		}
 
 		[Fact]
@@ -67,13 +93,15 @@ namespace calcPad.Tests
 			Assert.Equal("", Config.RegCode);
 		}
 
-		[Fact]
-		public void ExpiredTrialIsRefusedAtEveryActivation()
+		[Theory]
+		[InlineData(-30)]
+		[InlineData(1)]
+		public void TrialOutsideItsThirtyDaysIsRefused(int nStartInDays)
 		{
 			string sTrialId = (string)typeof(frmMain).GetField("STR_TRIAL_PROG_ID", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
 			dorlatoConfig xTrial = new dorlatoConfig(sTrialId);
 			Config.LastProgramActivation = DateTime.Now;
-			xTrial.SetValue("TrialStart", DateTime.Now.AddDays(-30));
+			xTrial.SetValue("TrialStart", DateTime.Now.AddDays(nStartInDays));
 			Func<string> sMessage = null;
 			bool yStillOpen = false;
 			try
@@ -284,6 +312,7 @@ namespace calcPad.Tests
 			frmMain xMain = Ui.StartMain();
 			xMain.WindowState = FormWindowState.Minimized;
 			Ui.Settle();
+			Assert.Equal(FormWindowState.Minimized, xMain.WindowState);
 
 			NotifyIcon xIcon = Ui.Get<NotifyIcon>(Ui.Get<dorlatoNotifyIcon>(xMain, "icoNotify"), "gxNotifyIcon");
 			Ui.Call(xIcon, "OnClick", EventArgs.Empty);

@@ -152,5 +152,18 @@ namespace calcPad.Tests
 
 			Assert.Equal(new Point(ptStart.X - 100, ptStart.Y - 50), ptNext);
 		}
+
+		[Fact]
+		public void QuittingWithADockedPadKeepsTheFreePadsPosition()
+		{
+			frmMain xMain = Ui.StartMain();
+			Ui.ClickMenu(xMain, "mnuNFree");
+			Pad(xMain).Location = new Point(50, 60);
+			Ui.ClickMenu(xMain, "mnuNRight");
+			xMain.Close();
+			Config.ActiveNumPad = Config.tActiveNumPad.Off;
+
+			Assert.Equal(new Point(50, 60), Config.NumWindowPosition);
+		}
 	}
 }

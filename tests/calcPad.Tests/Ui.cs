@@ -115,7 +115,7 @@ namespace calcPad.Tests
 
 		/// <summary>
 		/// Starts calcPad as frmMain.Main does, and passes the registration dialog that the
-		/// first activation of a day shows through its "Trial Version" button.
+		/// first showing of a day shows through its "Trial Version" button.
 		/// </summary>
 		public static frmMain StartMain(params string[] asArgs)
 		{
@@ -128,11 +128,11 @@ namespace calcPad.Tests
 		public static frmMain StartMain(Action<Form> xRegistration, params string[] asArgs)
 		{
 			frmMain xMain = new frmMain(asArgs);
-			bool yActivated = false;
-			xMain.Activated += delegate { yActivated = true; };
+			bool yShown = false;
+			xMain.Shown += delegate { yShown = true; };
 			System.Windows.Forms.Timer xWatch = WhenShown("dorlatoRegForm", xRegistration);
 			xMain.Show();
-			WaitFor(() => yActivated);
+			WaitFor(() => yShown);
 			Settle();
 			// a dialog that the activation did not show may not be handled by a later test
 			xWatch.Dispose();

@@ -62,6 +62,8 @@ namespace calcPad
 			dorlatoLocalization.LocalizeObject(this);
 
 			Activated += new EventHandler(this.frmMain_Activated);
+			// Activated needs a window manager; the first showing runs the same check without one.
+			Shown += new EventHandler(this.frmMain_Activated);
 
 			barMain.ImageList = dorlatoUtil.CreateToolBarImageList("icons");
 			gptrToolTips = dorlatoUtil.CreateToolBarToolTips(this, gasResToolTips);
@@ -494,9 +496,8 @@ namespace calcPad
 
 		private void frmMain_Closed(object sender, EventArgs e)
 		{
-			// A pushed switch button means a pad exists; its location is stored whatever the
-			// docking mode is.
-			if (btnSwitchNumPanel.Pushed) Config.NumWindowPosition = frmNumPad.Location;
+			// A pushed switch button means a pad exists; only a free pad's location is stored.
+			if (btnSwitchNumPanel.Pushed && Config.ActiveNumPad == Config.tActiveNumPad.Free) Config.NumWindowPosition = frmNumPad.Location;
 
 			icoNotify.Visible = false;
 			dorlatoUtil.DestroyToolBarToolTips(ref gptrToolTips);
@@ -704,7 +705,7 @@ namespace calcPad
 
         /// <summary>
         /// Collects garbage on every activation. The registration check runs when the stored
-        /// activation day differs from today, or when the trial is no longer valid.
+        /// activation date differs from today, or when the trial is no longer valid.
         /// </summary>
         private void frmMain_Activated(object sender, System.EventArgs e)
         {
@@ -714,9 +715,8 @@ namespace calcPad
 
             if (this.Enabled)
             {
-                // Only the day of the month is compared, so the same day in another month does not
-                // trigger the check.
-                if ((Config.LastProgramActivation.Day != DateTime.Now.Day) || (!dorlatoUtil.ValidTrialVersion(STR_TRIAL_PROG_ID)))
+                // The check is due once a calendar day.
+                if ((Config.LastProgramActivation.Date != DateTime.Now.Date) || (!dorlatoUtil.ValidTrialVersion(STR_TRIAL_PROG_ID)))
                 {
                     gyIsActivating = true;
                     this.CheckRegCode();

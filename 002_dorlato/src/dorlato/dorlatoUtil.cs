@@ -68,7 +68,8 @@ namespace dorlato
 				dtStart = DateTime.Now;
 				xTrial.SetValue("TrialStart", dtStart);
 			}
-			return (DateTime.Now - dtStart).TotalDays < TRIAL_DAYS;
+			double fDays = (DateTime.Now - dtStart).TotalDays;
+			return fDays >= 0 && fDays < TRIAL_DAYS;
 		}
 
 		// --- Screen
