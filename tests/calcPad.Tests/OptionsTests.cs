@@ -118,6 +118,34 @@ namespace calcPad.Tests
 			Assert.False(Config.FontBold);
 		}
 
+		[Fact]
+		public void ListsTakeNoTypedText()
+		{
+			frmMain xMain = Ui.StartMain();
+			Ui.WhenShown("OptionsForm", delegate(Form xOptions)
+			{
+				foreach (string sList in new string[] { "cboLanguage", "cboFeed", "cboDecimals", "cboFontSize" })
+				{
+					Ui.Get<ComboBox>(xOptions, sList).Focus();
+					SendKeys.SendWait("x");
+				}
+				Ui.PressToolButton(xOptions, "barOptions", "btnOK");
+			});
+			Ui.ClickMenu(xMain, "mnuFileOptions");
+			xMain.Close();
+			try
+			{
+				Assert.Equal(2, Config.Decimals);
+				Assert.Equal(10, Config.Feed);
+				Assert.Equal(10, Config.FontSize);
+				Assert.Equal("xx", Config.LanguageRaw);
+			}
+			finally
+			{
+				ResetOptions();
+			}
+		}
+
 		[Theory]
 		[InlineData("en")]
 		[InlineData("de")]

@@ -228,6 +228,7 @@ namespace calcPad
 			this.cboFeed.Items.Add("13");
 			this.cboFeed.Items.Add("14");
 			this.cboFeed.Items.Add("15");
+			this.cboFeed.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.cboFeed.Location = new System.Drawing.Point(8, 28);
 			this.cboFeed.Size = new System.Drawing.Size(100, 21);
 			this.cboFeed.SelectedIndexChanged += new System.EventHandler(this.cboFeed_SelectedIndexChanged);
@@ -243,12 +244,14 @@ namespace calcPad
 			this.cboDecimals.Items.Add("6");
 			this.cboDecimals.Items.Add("7");
 			this.cboDecimals.Items.Add("8");
+			this.cboDecimals.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.cboDecimals.Location = new System.Drawing.Point(8, 52);
 			this.cboDecimals.Size = new System.Drawing.Size(100, 21);
 			this.cboDecimals.SelectedIndexChanged += new System.EventHandler(this.cboDecimals_SelectedIndexChanged);
 			this.lblLanguage.Location = new System.Drawing.Point(112, 6);
 			this.lblLanguage.Size = new System.Drawing.Size(120, 16);
 			this.lblLanguage.Text = "Language";
+			this.cboLanguage.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.cboLanguage.Location = new System.Drawing.Point(8, 4);
 			this.cboLanguage.Size = new System.Drawing.Size(100, 21);
 			this.lblFontSizeLabel.Location = new System.Drawing.Point(112, 78);
@@ -268,6 +271,7 @@ namespace calcPad
 			this.cboFontSize.Items.Add("18");
 			this.cboFontSize.Items.Add("20");
 			this.cboFontSize.Items.Add("22");
+			this.cboFontSize.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
 			this.cboFontSize.Location = new System.Drawing.Point(8, 76);
 			this.cboFontSize.Size = new System.Drawing.Size(100, 21);
 			this.cboFontSize.SelectedIndexChanged += new System.EventHandler(this.cboFontSize_SelectedIndexChanged);
