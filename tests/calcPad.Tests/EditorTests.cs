@@ -258,5 +258,18 @@ namespace calcPad.Tests
 
 			Assert.Equal(Line("+", "25.00"), edt[1].ToString());
 		}
+
+		[Fact]
+		public void SelectAllLeavesOnlyAnEmptyTapeUnselected()
+		{
+			dorlatoEdit edt = NewEditor();
+			edt.SelectAll();
+			bool yEmptySelected = edt.SelAvail;
+			Ui.Type(edt, "\nabc");
+			edt.SelectAll();
+
+			Assert.False(yEmptySelected);
+			Assert.Equal("\r\nabc", edt.SelText);
+		}
 	}
 }

@@ -342,7 +342,7 @@ namespace dorlato.Controls {
         }
 
         public void SelectAll() {
-            if (this[0].Length > 0) {
+            if (LineCount > 1 || this[0].Length > 0) {
                 gptSelStart.Y = 0; gptSelStart.X = 0;
                 gptSelEnd.Y = LineCount - 1; gptSelEnd.X = this[gptSelEnd.Y].Length;
                 SelDraw();
