@@ -16,12 +16,6 @@
 typedef int BOOL;
 typedef unsigned int UINT;
 
-typedef struct
-{
-	int x;
-	int y;
-} POINT;
-
 /* --- Memory */
 
 /* Memory is always fixed and zero-filled, whatever uFlags asks for. */
@@ -112,20 +106,6 @@ void *SetClipboardData(UINT fmt, void *hMem)
 	return hMem;
 }
 
-int CountClipboardFormats(void)
-{
-	return gnClipCount;
-}
-
-/* 0 gives the first format; the last one, or an unknown one, gives 0. */
-UINT EnumClipboardFormats(UINT fmt)
-{
-	int i = (fmt == 0) ? 0 : FindFormat(fmt) + 1;
-	if (fmt != 0 && i == 0)
-		return 0;
-	return (i < gnClipCount) ? gaClip[i].fmt : 0;
-}
-
 /* --- Caret */
 
 /* One caret per process, as Win32 has one per thread; hide levels add up. */
@@ -134,7 +114,6 @@ static struct
 	BOOL yCreated;
 	void *hwnd;
 	int nWidth, nHeight;
-	POINT pt;
 	int nHide;
 } gCaret;
 static UINT gnBlinkTime = 530;
@@ -147,7 +126,6 @@ BOOL CreateCaret(void *hwnd, void *hBitmap, int nWidth, int nHeight)
 	gCaret.hwnd = hwnd;
 	gCaret.nWidth = nWidth;
 	gCaret.nHeight = nHeight;
-	gCaret.pt.x = gCaret.pt.y = 0;
 	gCaret.nHide = 1;
 	return 1;
 }
@@ -184,21 +162,12 @@ BOOL DestroyCaret(void)
 	return 1;
 }
 
+/* The position is not kept: nothing reads it back. */
 BOOL SetCaretPos(int x, int y)
 {
-	if (!gCaret.yCreated)
-		return 0;
-	gCaret.pt.x = x;
-	gCaret.pt.y = y;
-	return 1;
-}
-
-BOOL GetCaretPos(POINT *pPoint)
-{
-	if (!gCaret.yCreated || pPoint == NULL)
-		return 0;
-	*pPoint = gCaret.pt;
-	return 1;
+	(void)x;
+	(void)y;
+	return gCaret.yCreated;
 }
 
 UINT GetCaretBlinkTime(void)
