@@ -297,11 +297,17 @@ namespace calcPad.Tests
 			dorlatoEdit edt = Ui.Editor(xMain);
 			Ui.Type(edt, "1\n2\n");
 
+			// Yes, then Cancel in the Save As dialog, saves nothing and so keeps the tape
+			Ui.AnswerMessageBox(DialogResult.Yes);
+			Ui.WhenShown("DialogForm", xSaveAs => xSaveAs.DialogResult = DialogResult.Cancel);
+			Ui.ClickMenu(xMain, "mnuFileNew");
+			int nLinesKept = edt.LineCount;
 			Func<string> sQuestion = Ui.AnswerMessageBox(DialogResult.No);
 			Ui.ClickMenu(xMain, "mnuFileNew");
 			int nLines = edt.LineCount;
 			xMain.Close();
 
+			Assert.Equal(5, nLinesKept);
 			Assert.Equal("Save changes?", sQuestion());
 			Assert.Equal(1, nLines);
 		}

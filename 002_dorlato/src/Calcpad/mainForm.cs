@@ -538,7 +538,8 @@ namespace calcPad
 		private static string STR_REG_PLZ = "ENTER YOUR REGISTRATION ID HERE";
 
 		/// <summary>
-		/// Returns Yes without asking when nothing is modified; callers only abort on Cancel.
+		/// Returns Yes without asking when nothing is modified; callers only abort on Cancel, which
+		/// is also returned when Yes did not save the tape (Save As cancelled or the write failed).
 		/// </summary>
 		public DialogResult AskSaveChanges()
 		{
@@ -546,6 +547,7 @@ namespace calcPad
 			if (edtCalc.Modified) {
 				xResult = dorlatoUtil.MsgBox(gsResSaveChanges, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
 				if (xResult == DialogResult.Yes) SaveFile();
+				if (xResult == DialogResult.Yes && edtCalc.Modified) xResult = DialogResult.Cancel;
 			}
 
 			return xResult;
