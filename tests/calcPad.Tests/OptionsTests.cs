@@ -146,6 +146,27 @@ namespace calcPad.Tests
 			}
 		}
 
+		[Fact]
+		public void PreviewTakesNoTyping()
+		{
+			frmMain xMain = Ui.StartMain();
+			string[] asBefore = null, asAfter = null;
+			Ui.WhenShown("OptionsForm", delegate(Form xOptions)
+			{
+				dorlatoEdit edtDemo = Ui.Get<dorlatoEdit>(xOptions, "edtDemo");
+				asBefore = Ui.Lines(edtDemo);
+				Ui.Get<TabControl>(xOptions, "tabOptions").SelectedTab = (TabPage)edtDemo.Parent;
+				edtDemo.Focus();
+				SendKeys.SendWait("99{BACKSPACE}{DELETE}{ENTER}");
+				asAfter = Ui.Lines(edtDemo);
+				Ui.PressToolButton(xOptions, "barOptions", "btnCancel");
+			});
+			Ui.ClickMenu(xMain, "mnuFileOptions");
+			xMain.Close();
+
+			Assert.Equal(asBefore, asAfter);
+		}
+
 		[Theory]
 		[InlineData("en")]
 		[InlineData("de")]

@@ -645,6 +645,14 @@ namespace dorlato.Controls {
                         gptSelStart.X = CaretCol;
                     }
                     break;
+                case Keys.Back:
+                case Keys.Delete:
+                case Keys.Enter:
+                    // A read-only control takes no editing keys.
+                    if (ReadOnly) {
+                        return;
+                    }
+                    break;
             }
             switch (e.KeyCode) {
                 case Keys.Back:
@@ -815,7 +823,7 @@ namespace dorlato.Controls {
 
         protected override void OnKeyPress(KeyPressEventArgs e) {
             ushort lChar = Convert.ToUInt16(e.KeyChar);
-            if (lChar < 32) {
+            if (lChar < 32 || ReadOnly) {
                 return;
             }
             // Characters within IGNORE_AFTER_EQUAL_CHAR milliseconds of a handled "=" are dropped,
@@ -1087,8 +1095,8 @@ namespace dorlato.Controls {
             // OnPaintBackground is empty, to avoid flicker.
             Graphics gfx = Graphics.FromImage(imgContent);
 
-            int nLines = LineCount > LinesPerPage
-                ? LinesPerPage : LineCount;
+            int nLines = LineCount - TopLine > LinesPerPage
+                ? LinesPerPage : LineCount - TopLine;
             for (int i = 0; i < nLines; i++) {
                 DrawLine(TopLine + i, gfx);
             }
@@ -1110,7 +1118,6 @@ namespace dorlato.Controls {
             }
             Graphics gDC = e.Graphics;
             gDC.DrawImage(imgContent, 0, 0);
-            gDC.Dispose();
             gfx.Dispose();
             Caret.Visible = true;
         }
