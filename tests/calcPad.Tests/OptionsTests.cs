@@ -207,6 +207,19 @@ namespace calcPad.Tests
 		}
 
 		[Fact]
+		public void AnEmptyListEndsAtItsBrace()
+		{
+			// the text of a section after "gasEmpty = {"
+			string sText = " }\ngsNext = \"x\"\n";
+			object[] axArgs = new object[] { sText, 0 };
+
+			string[] asList = (string[])typeof(dorlatoLocalization).GetMethod("ReadStringArray", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, axArgs);
+
+			Assert.Empty(asList);
+			Assert.StartsWith("gsNext", sText.Substring((int)axArgs[1]));
+		}
+
+		[Fact]
 		public void GermanChosenShowsAtTheNextStart()
 		{
 			try

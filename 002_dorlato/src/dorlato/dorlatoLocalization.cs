@@ -65,10 +65,11 @@ namespace dorlato
         private static string[] ReadStringArray(string text, ref int i)
         {
             ArrayList list = new ArrayList();
-            // Everything before the first quote, including commas and line breaks, is skipped.
+            // Everything before the first quote, including commas and line breaks, is skipped; an
+            // empty array stops at its closing brace.
             while (i < text.Length)
             {
-                if (text[i] == '"')
+                if (text[i] == '"' || text[i] == '}')
                     break;
                 i++;
             }
@@ -181,6 +182,7 @@ namespace dorlato
             if (stream != null)
             {
                 String str = ReadResAsString(stream);
+                stream.Close();
                 gxSection.Clear();
                 Hashtable hash = null, pHash = null;
                 String text = "";
