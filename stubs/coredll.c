@@ -25,6 +25,13 @@ void *LocalAlloc(UINT uFlags, UINT uBytes)
 	return calloc(uBytes ? uBytes : 1, 1);
 }
 
+/* Returns NULL once the block is freed, as Win32 does. */
+void *LocalFree(void *hMem)
+{
+	free(hMem);
+	return NULL;
+}
+
 /* --- Clipboard */
 
 #define MAX_FORMATS 16

@@ -27,6 +27,9 @@ namespace dorlato
         static extern IntPtr LocalAlloc(uint uFlags, uint Bytes);
 
         [DllImport("coredll.dll", SetLastError = true)]
+        static extern IntPtr LocalFree(IntPtr hMem);
+
+        [DllImport("coredll.dll", SetLastError = true)]
         static extern bool OpenClipboard(IntPtr hWndNewOwner);
 
         [DllImport("coredll.dll", SetLastError = true)]
@@ -77,7 +80,10 @@ namespace dorlato
                     {
                         IntPtr hGlobal = GetClipboardData(ClipboardFormats.UnicodeText);
                         if (hGlobal == IntPtr.Zero)
+                        {
+                            CloseClipboard();
                             return null;
+                        }
                         // The text is copied into a managed string before closing, since the
                         // clipboard data handle is only meant to be read while the clipboard is
                         // open.
@@ -92,14 +98,20 @@ namespace dorlato
             set
             {
                 // If the clipboard cannot be opened, the new text is not set and nothing is
-                // reported.
+                // reported. If the text cannot be set, its memory is freed and the clipboard
+                // closed before the error is thrown.
                 if (OpenClipboard(System.IntPtr.Zero))
                 {
                     IntPtr ptrGlobal = StringToHGlobalUni(value);
                     // Removes every existing format so only the new text remains.
                     EmptyClipboard();
                     if (SetClipboardData(ClipboardFormats.UnicodeText, ptrGlobal) == IntPtr.Zero)
-                        throw new Win32Exception(Marshal.GetLastWin32Error(), "Unable to set Clipboard data");
+                    {
+                        int nError = Marshal.GetLastWin32Error();
+                        LocalFree(ptrGlobal);
+                        CloseClipboard();
+                        throw new Win32Exception(nError, "Unable to set Clipboard data");
+                    }
                     CloseClipboard();
                 }
             }
