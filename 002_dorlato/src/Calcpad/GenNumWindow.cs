@@ -436,7 +436,6 @@ namespace calcPad
 
 			g.DrawImage(imgContent, 0, 0);
 
-			g.Dispose();
 			// After eleven paints a garbage collection runs and the counter starts again at zero.
 			if (gnGarbageCollectCounter == 10)
 			{
@@ -624,7 +623,7 @@ namespace calcPad
 					new Rectangle(
 					nLeft + (nBtnWidth - gnButtonIconWidth) / 2 + nPressedMargin,
 					nTop + (nBtnHeight - gnButtonIconHeight) / 2 + nPressedMargin,
-					gnButtonIconWidth, gnButtonIconWidth), 0, 0,
+					gnButtonIconWidth, gnButtonIconHeight), 0, 0,
 					gnButtonIconWidth, gnButtonIconHeight,
 					GraphicsUnit.Pixel, imgAttributesBlack);
 			}
@@ -951,7 +950,7 @@ namespace calcPad
 					new Rectangle(
 					nLeft + (nBtnWidth - gnButtonIconWidth) / 2 + nPressedMargin + nHi,
 					nTop + (nBtnHeight - gnButtonIconHeight) / 2 + nPressedMargin,
-					gnButtonIconWidth, gnButtonIconWidth), 0, 0,
+					gnButtonIconWidth, gnButtonIconHeight), 0, 0,
 					gnButtonIconWidth, gnButtonIconHeight,
 					GraphicsUnit.Pixel, imgAttributesBlack);
 			}
@@ -1184,7 +1183,7 @@ namespace calcPad
 					new Rectangle(
 					nLeft + (nBtnWidth - gnButtonIconWidth) / 2 + nPressedMargin,
 					nTop + (nBtnHeight - gnButtonIconHeight) / 2 + nPressedMargin,
-					gnButtonIconWidth, gnButtonIconWidth), 0, 0,
+					gnButtonIconWidth, gnButtonIconHeight), 0, 0,
 					gnButtonIconWidth, gnButtonIconHeight,
 					GraphicsUnit.Pixel, imgAttributesBlack);
 			}

@@ -179,7 +179,7 @@ namespace calcPad
 				gfx.DrawImage(imglstButtonIcon.Images[nButtonIndex],
 						new Rectangle(nLeft + (nWidth - gnButtonIconWidth) / 2 + nOffset,
 										nTop + (nHeight - gnButtonIconHeight) / 2 + nOffset,
-										gnButtonIconWidth, gnButtonIconWidth),
+										gnButtonIconWidth, gnButtonIconHeight),
 										0, 0, gnButtonIconWidth, gnButtonIconHeight, GraphicsUnit.Pixel,
 										imgAttributesBlack);       
 			}
