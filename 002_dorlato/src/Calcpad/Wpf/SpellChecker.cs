@@ -247,11 +247,17 @@ internal static class SpellChecker
         if (!UserWords.Add(word))
             return;
 
+        // A capitalized form cached as wrong is accepted from now on.
+        Cache.Remove(char.ToUpperInvariant(word[0]) + word[1..]);
         Directory.CreateDirectory(UserFolder);
         File.AppendAllLines(UserWordsFile, [word]);
     }
 
-    internal static void Ignore(string word) => IgnoredWords.Add(word);
+    internal static void Ignore(string word)
+    {
+        IgnoredWords.Add(word);
+        Cache.Remove(char.ToUpperInvariant(word[0]) + word[1..]);
+    }
 
     internal static Task<string[]> SuggestAsync(string word)
     {
