@@ -436,9 +436,10 @@ public static class OptionsParser
                 plotOptions.LightDirection = ParseEnum<PlotSettings.LightDirections>(option, value, "Direction.");
                 break;
             case "MapStep":
-                // Auto (NaN) and out-of-range values are both clamped into 1 to 100 before the
-                // cast, so the int never overflows.
-                plotOptions.MapStep = (int)Math.Clamp(ParseAuto(option, value), 1, 100);
+                // Auto (NaN) takes the default step. Other values are clamped into 1 to 100 before
+                // the cast, so the int never overflows.
+                double mapStep = ParseAuto(option, value);
+                plotOptions.MapStep = double.IsNaN(mapStep) ? defaults.MapStep : (int)Math.Clamp(mapStep, 1, 100);
                 break;
             case "Stack":
                 plotOptions.Stack = ParseBool(option, value);
