@@ -102,8 +102,7 @@ internal static class StatisticalFunctions
         {
             if (right - left < 16 || --budget < 0)
             {
-                int start = left;
-                x[start..(right + 1)].Sort();
+                x[left..(right + 1)].Sort();
                 return;
             }
             int mid = left + ((right - left) >> 1);
@@ -182,27 +181,27 @@ internal static class StatisticalFunctions
     private static void CentralMoments(ReadOnlySpan<double> x, out double M3, out double M4, out double s)    {
         int n = x.Length;
         double mean = Mean(x),
-            VarSum = 0,
-            VarCS = 0,
+            DevSum = 0,
+            DevSqSum = 0,
             M3Sum = 0,
             M4Sum = 0;
         foreach (double xi in x)
         {
             double dev = xi - mean,
                 devSq = dev * dev;
-            VarSum += dev;
-            VarCS += devSq;
+            DevSum += dev;
+            DevSqSum += devSq;
             M3Sum += devSq * dev;
             M4Sum += devSq * devSq;
         }
         // rn is the residual mean of the deviations. M3 and M4 re-center the raw sums on it by
-        // binomial expansion, with n rn = VarSum folding the last terms. M3 and M4 are sums, not
+        // binomial expansion, with n rn = DevSum folding the last terms. M3 and M4 are sums, not
         // averages, and s divides by n - 1.
-        double rn = VarSum / n,
+        double rn = DevSum / n,
             rn2 = rn * rn;
-        s = Math.Sqrt((VarCS - VarSum * rn) / (n - 1));
-        M3 = M3Sum - 3 * rn * VarCS + 2 * rn2 * VarSum;
-        M4 = M4Sum - 4 * rn * M3Sum + 6 * rn2 * VarCS - 3 * rn2 * rn * VarSum;
+        s = Math.Sqrt((DevSqSum - DevSum * rn) / (n - 1));
+        M3 = M3Sum - 3 * rn * DevSqSum + 2 * rn2 * DevSum;
+        M4 = M4Sum - 4 * rn * M3Sum + 6 * rn2 * DevSqSum - 3 * rn2 * rn * DevSum;
     }
 
     // Returns the sample skewness of the vector.
@@ -494,14 +493,14 @@ internal static class StatisticalFunctions
         if (z >= 0.5)
             return ErfInvCentral(1 - z);
         // erfc(x) = z means Phi(-x sqrt2) = z/2, and this value is that tail probability.
-        double lnZ = 0.5 * z;
+        double halfZ = 0.5 * z;
         double x, lZ;
-        if (lnZ >= AcklamLow)
+        if (halfZ >= AcklamLow)
         {
             // AcklamCentral(0.5 - z/2) equals -Phi^-1(z/2), which gives the positive root
             // directly.
-            double p = AcklamCentral(0.5 - lnZ) / Sqrt2;
-            return ErfHalleyStep(p, z - RealSpecialFunctions.Erfc(p));
+            double x0 = AcklamCentral(0.5 - halfZ) / Sqrt2;
+            return ErfHalleyStep(x0, z - RealSpecialFunctions.Erfc(x0));
         }
         else
         {
