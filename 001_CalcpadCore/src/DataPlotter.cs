@@ -295,9 +295,9 @@ namespace Calcpad.Core
                 {
                     // Dash lengths are given in line widths. Dash [4, 2] at width 2 becomes 8 on,
                     // 4 off.
-                    var dash = paint.Width;
+                    var width = paint.Width;
                     pen.PathEffect = SKPathEffect.CreateDash(
-                                         [.. paint.Dash.Select(d => d * dash)], 0);
+                                         [.. paint.Dash.Select(d => d * width)], 0);
                     // Round caps would stretch each dash by the line width and fill the gaps, so
                     // dashed strokes use butt caps.
                     pen.StrokeCap = SKStrokeCap.Butt;
@@ -469,9 +469,9 @@ namespace Calcpad.Core
                     sb.Append(";stroke-linecap:round");
                 else
                 {
-                    var dash = paint.Width;
+                    var width = paint.Width;
                     sb.Append(";stroke-dasharray:")
-                      .Append(string.Join(' ', paint.Dash.Select(d => Shape.Format(d * dash))));
+                      .Append(string.Join(' ', paint.Dash.Select(d => Shape.Format(d * width))));
                 }
                 return sb.ToString();
             }
@@ -578,7 +578,7 @@ namespace Calcpad.Core
                         }
                     }
             }
-            (var logMin, var logMax) = (vMin, vMax);
+            (var dataMin, var dataMax) = (vMin, vMax);
             if (vMin > vMax)
                 (vMin, vMax) = (0, 1);
             else if (vMin == vMax)
@@ -623,10 +623,10 @@ namespace Calcpad.Core
                 // A bubble reaches beyond its center by its radius
                 var vRad = (vMax - vMin) * maxRadius / (height - 2 * maxRadius);
                 var bRad = (bMax - bMin) * maxRadius / (width - 2 * maxRadius);
-                if (logMin <= logMax)
+                if (dataMin <= dataMax)
                 {
-                    vMin = Math.Min(vMin, logMin - vRad);
-                    vMax = Math.Max(vMax, logMax + vRad);
+                    vMin = Math.Min(vMin, dataMin - vRad);
+                    vMax = Math.Max(vMax, dataMax + vRad);
                 }
                 bMin = Math.Min(bMin, pMin - bRad);
                 bMax = Math.Max(bMax, pMax + bRad);
@@ -669,13 +669,13 @@ namespace Calcpad.Core
 
             // Category and value labels. Numeric categories keep their
             // exact x positions, and category names are one step apart.
-            List<AxisLabel> axisLx, axisBy;
+            List<AxisLabel> axisLx, axisLy;
             bool isRotatedX = false;
             if (isHorizontal)
             {
                 // The data values are on the horizontal axis here
                 axisLx = GetNumericLabels(grid.LabelX, hMin, hMax, v => grid.FormatX(v, Writer));
-                axisBy = hasLabels
+                axisLy = hasLabels
                              ? GetCategoryLabels(pos, length, ys, false, out _)
                              : GetNumericLabels(grid.LabelY, vertMin, vertMax,
                                                 v => grid.FormatY(v, Writer));
@@ -686,14 +686,14 @@ namespace Calcpad.Core
                              ? GetCategoryLabels(pos, length, xs, true, out isRotatedX)
                              : GetNumericLabels(grid.LabelX, hMin, hMax,
                                                 v => grid.FormatX(v, Writer));
-                axisBy = GetNumericLabels(grid.LabelY, vertMin, vertMax,
+                axisLy = GetNumericLabels(grid.LabelY, vertMin, vertMax,
                                           v => grid.FormatY(v, Writer));
             }
             // The label widths are measured once and used both for the margins and for the
             // rotation reach.
             var lwidth = axisLx.Select(l => Measure(l.Text)).ToArray();
             var lmax = lwidth.DefaultIfEmpty(0f).Max();
-            var bBoxW = axisBy.Select(l => Measure(l.Text)).DefaultIfEmpty(0f).Max();
+            var bBoxW = axisLy.Select(l => Measure(l.Text)).DefaultIfEmpty(0f).Max();
             // The left margin fits the value labels, the tick marks and the axis title
             double leftMargin = Pad + (HasLabelY ? GetLabelYRight() + Gap : 0)
                                     + bBoxW + Gap + TickLength;
@@ -708,12 +708,11 @@ namespace Calcpad.Core
                 leftMargin = Math.Max(leftMargin, Pad + reach - XOffset(axisLx[j].Value));
             }
             // Rotated labels need the height of their diagonal
-            var lineTop = isRotatedX ? .7071 * (lmax + 2 * _th)
+            var labelHeight = isRotatedX ? .7071 * (lmax + 2 * _th)
                                      : 2 * _th;
-            var bottomMargin = TickLength + Gap + lineTop + Gap
+            var bottomMargin = TickLength + Gap + labelHeight + Gap
                                + (HasLabelX ? LineHeight : 0) + Pad;
             // The last label on the horizontal axis may reach past the right edge.
-            // The legend items must be known before the margins are set.
             var sideMargin = isRotatedX ? .5 * Margin : Math.Max(.5 * Margin, .5 * lmax + Pad);
             // FitLegend reads the legend items, so they must be added before the margins are set.
             AddLegendItems();
@@ -753,7 +752,7 @@ namespace Calcpad.Core
                     surface.Text(l.Text, x, xn, SKTextAlign.Center);
             }
             var yr = Left - TickLength - Gap;
-            foreach (var l in axisBy)
+            foreach (var l in axisLy)
             {
                 var y = YPos(l.Value);
                 surface.Line(Left - TickLength, y, Left, y, GridPen.Tick);
@@ -994,8 +993,7 @@ namespace Calcpad.Core
                     continue;
                 for (var j = 0; j < hi[k].Length; j++)
                 {
-                    var h = pos[k][j];
-                    double p = h,
+                    double p = pos[k][j],
                            v = hi[k][j];
                     // The dictionary key is the exact double, so abscissae that differ only by
                     // rounding get separate lines.
@@ -1102,9 +1100,9 @@ namespace Calcpad.Core
         {
             isRotated = false;
             // Labels beyond the longest series are dropped
-            var iOx = _labels is null ? maxLength : Math.Min(_labels.Length, maxLength);
-            var axisL = new List<AxisLabel>(iOx);
-            for (var j = 0; j < iOx; j++)
+            var labelCount = _labels is null ? maxLength : Math.Min(_labels.Length, maxLength);
+            var axisL = new List<AxisLabel>(labelCount);
+            for (var j = 0; j < labelCount; j++)
             {
                 // The first series long enough supplies the category's position, or else j + 1.
                 var k = Array.FindIndex(pos, p => p.Length > j);
@@ -1297,8 +1295,8 @@ namespace Calcpad.Core
                         .Select(t => (t, Plotter.FormatAxis(t, Options.FormatYAxis, Writer)))
                         .ToArray();
             // The chart shrinks so that the tags fit beside it
-            var labels = Options.DataTags ? GetRadarTags(m, Angle, Level) : [];
-            foreach (var tag in labels)
+            var tags = Options.DataTags ? GetRadarTags(m, Angle, Level) : [];
+            foreach (var tag in tags)
                 if (tag.Level > 0)
                     radius = Math.Min(radius, (avail[tag.Index] - tag.Reach - Gap) / tag.Level);
             radius = Math.Max(radius, minRadius);
@@ -1313,11 +1311,11 @@ namespace Calcpad.Core
                          })
                          .ToList();
             // The tags are placed one at a time where they overlap nothing
-            SpreadRadarTags(labels, radius, Angle, placed);
+            SpreadRadarTags(tags, radius, Angle, placed);
             // The spoke labels stand beyond the rings and the tags
             var rMax = new double[m];
             Array.Fill(rMax, radius + 2 * Gap);
-            foreach (var tag in labels)
+            foreach (var tag in tags)
                 rMax[tag.Index] = Math.Max(rMax[tag.Index],
                                            tag.Level * radius + tag.Reach + Gap);
             // The visible extent of the chart, its labels and its tags
@@ -1365,7 +1363,7 @@ namespace Calcpad.Core
                 };
                 Extend(left, y - 2 * _th, left + lw, y + descent);
             }
-            foreach (var tag in labels)
+            foreach (var tag in tags)
             {
                 var (tx, ty) = tag.GetCenter(radius, Angle(tag.Index));
                 Extend(tx - tag.Width / 2, ty - _th, tx + tag.Width / 2, ty + _th + descent);
@@ -1471,7 +1469,7 @@ namespace Calcpad.Core
             // The scale labels and tags are drawn last, with halos, above the series.
             foreach (var (t, txt) in scale)
                 surface.Text(txt, cx - Gap, cy - Level(t) * radius + _th, SKTextAlign.Right, isHalo: true);
-            foreach (var tag in labels)
+            foreach (var tag in tags)
             {
                 var (tx, ty) = tag.GetCenter(radius, Angle(tag.Index));
                 surface.Text(tag.Text, cx + tx, cy + ty + _th, SKTextAlign.Center, isHalo: true);
@@ -1521,12 +1519,12 @@ namespace Calcpad.Core
             for (int k = 0, sc = _data.Series.Count; k < sc; k++)
             {
                 var y = _data.Series[k].Y;
-                var j0 = Enumerable.Range(0, y.Length).Where(j => double.IsFinite(y[j])).ToArray();
-                var n = j0.Length;
-                var pos = j0.Select(j => (level(y[j]) * Math.Cos(angle(j)), level(y[j]) * Math.Sin(angle(j)))).ToArray();
+                var indices = Enumerable.Range(0, y.Length).Where(j => double.IsFinite(y[j])).ToArray();
+                var n = indices.Length;
+                var pos = indices.Select(j => (level(y[j]) * Math.Cos(angle(j)), level(y[j]) * Math.Sin(angle(j)))).ToArray();
                 for (var i = 0; i < n; i++)
                 {
-                    var j = j0[i];
+                    var j = indices[i];
                     var a = angle(j);
                     var (ua, va) = (Math.Cos(a), Math.Sin(a));
                     // The tag on the first spoke, and on the last one when there are more than
