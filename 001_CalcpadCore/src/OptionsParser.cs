@@ -695,8 +695,8 @@ public static class OptionsParser
             elements[i] = AlignmentValue(alignments[i]).AsReal();
         return new(new Vector(elements), false);
 
-        static Value AlignmentValue(TableAlignments? d) =>
-            d.HasValue ? TextValue(AlignPrefix + d.ToString()) : Value.RealNaN;
+        static Value AlignmentValue(TableAlignments? alignment) =>
+            alignment.HasValue ? TextValue(AlignPrefix + alignment.ToString()) : Value.RealNaN;
     }
 
     private static TableAlignments?[]? ParseAlignments(string option, Value value)
