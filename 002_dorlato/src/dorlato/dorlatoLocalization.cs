@@ -37,7 +37,7 @@ namespace dorlato
         {
             // Whitespace is dropped everywhere in the token, so "my key =" yields "mykey". Without
             // the delimiter, reading runs to the end of the text.
-            StringBuilder text2 = new StringBuilder();
+            StringBuilder xSb = new StringBuilder();
             char c;
             while (i < text.Length)
             {
@@ -48,11 +48,11 @@ namespace dorlato
                     break;
                 }
                 else if (!char.IsWhiteSpace(c))
-                    text2.Append(c);
+                    xSb.Append(c);
                 i++;
             };
             while (i < text.Length && char.IsWhiteSpace(text[i])) i++;
-            return text2.ToString();
+            return xSb.ToString();
         }
         //////////////////////////////////////////////////
         // Procedure: ReadStringArray
@@ -104,8 +104,8 @@ namespace dorlato
         //////////////////////////////////////////////////
         private static string ReadStringValue(string text, ref int i)
         {
-            StringBuilder text2 = new StringBuilder(64);
-            char c, c2;
+            StringBuilder xSb = new StringBuilder(64);
+            char c, cEscaped;
             while (i < text.Length)
             {
                 c = text[i];
@@ -119,22 +119,22 @@ namespace dorlato
                     i++;
                     if (i >= text.Length)
                         break;
-                    c2 = text[i];
+                    cEscaped = text[i];
                     // "\n" becomes CRLF and "\r" is dropped. Any other escaped character is kept
                     // literally, so \" gives a quote and \\ gives a backslash.
-                    switch (c2)
+                    switch (cEscaped)
                     {
                         case 'r': break;
                         case 'n':
-                            text2.Append("\r\n");
+                            xSb.Append("\r\n");
                             break;
                         default:
-                            text2.Append(c2);
+                            xSb.Append(cEscaped);
                             break;
                     }
                 }
                 else
-                    text2.Append(c);
+                    xSb.Append(c);
                 i++;
             }
             while (i < text.Length && char.IsWhiteSpace(text[i])) i++;
@@ -146,9 +146,9 @@ namespace dorlato
                     i++;
                 i++;
                 if (i < text.Length)
-                    text2.Append(ReadStringValue(text, ref i));
+                    xSb.Append(ReadStringValue(text, ref i));
             }
-            return text2.ToString();
+            return xSb.ToString();
         }
         //////////////////////////////////////////////////
         // Procedure: LoadTextResources
@@ -185,7 +185,7 @@ namespace dorlato
                 stream.Close();
                 gxSection.Clear();
                 Hashtable hash = null, pHash = null;
-                String text = "";
+                String sSection = "";
                 // Characters before the first "[section]" header are skipped one by one through
                 // the else branch below. This also passes over a leading byte-order mark that
                 // UTF-8 decoding may leave in the text.
@@ -195,11 +195,11 @@ namespace dorlato
                     if (c == '[')
                     {
                         i++;
-                        text = ReadTextUntil(str, ref i, ']');
+                        sSection = ReadTextUntil(str, ref i, ']');
                         hash = new Hashtable();
                         // Hashtable.Add throws on a duplicate key, so each section name must be
                         // unique. The same applies to each key within a section below.
-                        gxSection.Add(text, hash);
+                        gxSection.Add(sSection, hash);
                         // An empty section is followed straight by another header, so control
                         // loops back to the header branch.
                         if (i < str.Length && str[i] == '[')
@@ -339,8 +339,7 @@ namespace dorlato
                     if (obj is String[])
                         return (String[])obj;
             }
-            String[] sa = new String[0];
-            return sa;
+            return new String[0];
         }
         //////////////////////////////////////////////////
         // Procedure: GetArray
@@ -359,17 +358,17 @@ namespace dorlato
         // Procedure: LocalizeSubObject
         // Version: 1.0.0
         // Parameters:
-        //  obj: Object parameter
+        //  xTarget: Object parameter
         //  xSection: Hashtable parameter
         // Return: None
         // Description: [Private procedure]
         //////////////////////////////////////////////////
         /////////////////////////////////////////////////////////////////////
-        private static void LocalizeSubObject(Object Object, Hashtable xSection)
+        private static void LocalizeSubObject(Object xTarget, Hashtable xSection)
         {
             System.Type type;
 
-            type = Object.GetType();
+            type = xTarget.GetType();
             // Only public properties with exactly the key's name are set. Each receives the stored
             // text, so the target property must accept a string.
             foreach (Object obj in xSection.Keys)
@@ -377,14 +376,14 @@ namespace dorlato
                 String name = (String)obj;
                 PropertyInfo prop = type.GetProperty(name);
                 if (prop != null)
-                    prop.SetValue(Object, xSection[name], null);
+                    prop.SetValue(xTarget, xSection[name], null);
             }
         }
         //////////////////////////////////////////////////
         // Procedure: LocalizeObject
         // Version: 1.0.0
         // Parameters:
-        //  obj: Object parameter
+        //  xTarget: Object parameter
         // Return: None
         // Description: Searches the special section for parameters and assignes the localized text.
         //              The object name is the section name, and the parameter name
@@ -394,60 +393,59 @@ namespace dorlato
         // form1="main form title" textBox1="textbox init text" label1="hello"
         // That text resource is loaded and this function is called as: LocalizeObject(this).
         //////////////////////////////////////////////////
-        public static void LocalizeObject(Object Object)
+        public static void LocalizeObject(Object xTarget)
         {
             Hashtable xSection;
-            FieldInfo[] arr;
-            Object obj, xObject;
-            String name, type;
+            FieldInfo[] axFields;
+            Object xFieldValue, xEntry;
+            String name, sTypeName;
 
             // The section is looked up by the runtime type name, not by the control's Name
             // property.
-            xSection = (Hashtable)gxSection[Object.GetType().Name];
+            xSection = (Hashtable)gxSection[xTarget.GetType().Name];
             if (xSection == null)
                 return;
             // The window caption comes from the key equal to the type name. If that key is
             // missing, the cast yields null and the caption is set to null.
-            if (Object is Control)
-                ((Control)Object).Text = (String)xSection[Object.GetType().Name];
+            if (xTarget is Control)
+                ((Control)xTarget).Text = (String)xSection[xTarget.GetType().Name];
 
             // Without BindingFlags.Public, only non-public fields are visited, for example the
             // designer-generated control fields. The key lookup below is case-sensitive.
-            arr = Object.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance | BindingFlags.IgnoreCase);
-            foreach (FieldInfo field in arr)
+            axFields = xTarget.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance | BindingFlags.IgnoreCase);
+            foreach (FieldInfo field in axFields)
             {
-                obj = field.GetValue(Object);
+                xFieldValue = field.GetValue(xTarget);
                 name = field.Name;
                 if (xSection.ContainsKey(name))
                 {
                     // Null string and string[] fields are still filled in. Null fields of any
                     // other type are skipped, because there is no object to set a caption on.
-                    if (obj == null)
+                    if (xFieldValue == null)
                     {
-                        type = field.FieldType.Name.ToLower();
-                        if (type == "string")
-                            obj = "";
-                        else if (type == "string[]")
+                        sTypeName = field.FieldType.Name.ToLower();
+                        if (sTypeName == "string")
+                            xFieldValue = "";
+                        else if (sTypeName == "string[]")
                         {
-                            String[] sa = new String[0];
-                            obj = sa;
+                            xFieldValue = new String[0];
                         }
                         else
                             continue;
                     }
 
-                    xObject = xSection[name];
+                    xEntry = xSection[name];
                     // String fields receive the stored value as is. A dotted entry is checked
                     // before the MenuItem and Control cases, so "button1.Text" style entries take
                     // priority over a plain caption.
-                    if (obj is String || obj is String[])
-                        field.SetValue(Object, xSection[name]);
-                    else if (xObject is Hashtable)
-                        LocalizeSubObject(obj, (Hashtable)xObject);
-                    else if (obj is MenuItem)
-                        ((MenuItem)obj).Text = (String)xSection[name];
-                    else if (obj is Control)
-                        ((Control)obj).Text = (String)xSection[name];
+                    if (xFieldValue is String || xFieldValue is String[])
+                        field.SetValue(xTarget, xSection[name]);
+                    else if (xEntry is Hashtable)
+                        LocalizeSubObject(xFieldValue, (Hashtable)xEntry);
+                    else if (xFieldValue is MenuItem)
+                        ((MenuItem)xFieldValue).Text = (String)xSection[name];
+                    else if (xFieldValue is Control)
+                        ((Control)xFieldValue).Text = (String)xSection[name];
                 }
             }
         }
