@@ -356,14 +356,14 @@ namespace dorlato.Controls {
                 } else {
                     StringBuilder oSB = new StringBuilder(64);
                     dorlatoCalcLine xLine;
-                    for (int b = gptSelStartSorted.Y; b <= gptSelEndSorted.Y; b++) {
-                        xLine = (dorlatoCalcLine)this[b];
-                        int nF = (b == gptSelStartSorted.Y) ? gptSelStartSorted.X : 0;
-                        int nT = (b == gptSelEndSorted.Y) ? gptSelEndSorted.X : xLine.Length;
+                    for (int lY = gptSelStartSorted.Y; lY <= gptSelEndSorted.Y; lY++) {
+                        xLine = this[lY];
+                        int nF = (lY == gptSelStartSorted.Y) ? gptSelStartSorted.X : 0;
+                        int nT = (lY == gptSelEndSorted.Y) ? gptSelEndSorted.X : xLine.Length;
                         if (nT > nF) {
                             oSB.Append(xLine.ToString().Substring(nF, nT - nF));
                         }
-                        if (b<gptSelEndSorted.Y) {
+                        if (lY<gptSelEndSorted.Y) {
                             oSB.Append(NEW_LINE);
                         }
                     }
@@ -374,7 +374,7 @@ namespace dorlato.Controls {
                 if (!SelAvail) {
                     return;
                 }
-                dorlatoCalcLine xLine = (dorlatoCalcLine)this[gptSelEndSorted.Y];
+                dorlatoCalcLine xLine = this[gptSelEndSorted.Y];
                 string sAfterEnd = "";
                 // On a multi-line selection, the text after the end column is saved and joined
                 // back on once the lines in between are removed.
@@ -389,7 +389,7 @@ namespace dorlato.Controls {
                     } else if (lY > gptSelStartSorted.Y && lY < gptSelEndSorted.Y) {
                         lstLine.RemoveAt(lY);
                     } else {
-                        xLine = (dorlatoCalcLine)this[lY];
+                        xLine = this[lY];
                         int lF = (lY == gptSelStartSorted.Y) ? gptSelStartSorted.X : 0;
                         int lT = (lY == gptSelEndSorted.Y) ? gptSelEndSorted.X : xLine.Length;
                         if (lT > lF) {
@@ -417,7 +417,7 @@ namespace dorlato.Controls {
                 gnCaretLine = nLine + (aText.Length - 1);
                 gnCaretCol = nCol + aText[0].Length;
             } else if (aText.Length > 1) {
-                xLine = (dorlatoCalcLine)this[nLine];
+                xLine = this[nLine];
                 sLeft = "";
                 if (nCol < xLine.Length) {
                     sLeft = xLine.ToString().Substring(nCol, xLine.Length - nCol);
@@ -439,9 +439,8 @@ namespace dorlato.Controls {
                         lstLine.Insert(gnCaretLine, new dorlatoCalcLine(this, sLeft));
                     } else {
                         gnCaretLine = nLine + (aText.Length - 1);
-                        gnCaretCol = ((dorlatoCalcLine)this[gnCaretLine]).Length;
-                        dorlatoCalcLine xCurrLine = (dorlatoCalcLine)this[gnCaretLine];
-                        xCurrLine.Append(sLeft);
+                        gnCaretCol = this[gnCaretLine].Length;
+                        this[gnCaretLine].Append(sLeft);
                     }
                 } else {
                     gnCaretLine = nLine + (aText.Length - 1);
@@ -665,7 +664,7 @@ namespace dorlato.Controls {
                     } else {
                         if (CaretCol == 0) {
                             if (CaretLine > 0) {
-                                dorlatoCalcLine oLineBefore = (dorlatoCalcLine)this[CaretLine - 1];
+                                dorlatoCalcLine oLineBefore = this[CaretLine - 1];
                                 gnCaretCol = oLineBefore.Length;
                                 oLineBefore.Append(this.LineCurrent.ToString());
                                 this.LineRemove(CaretLine);
@@ -701,7 +700,7 @@ namespace dorlato.Controls {
                     } else {
                         if (CaretCol == LineCurrent.Length) {
                             if (CaretLine < LineCount - 1) {
-                                dorlatoCalcLine oLineNext = (dorlatoCalcLine)this[CaretLine + 1];
+                                dorlatoCalcLine oLineNext = this[CaretLine + 1];
                                 LineCurrent.Append(oLineNext.ToString());
                                 this.LineRemove(CaretLine + 1);
                                 Calculate();
@@ -836,7 +835,7 @@ namespace dorlato.Controls {
                 SelText = e.KeyChar.ToString();
                 return;
             }
-            bool yReCalc = false, yC = false;
+            bool yReCalc = false, yHandled = false;
             if (CalcPadMode && (LineCurrent.Type == tLineType.ltNumber)) {
                 if (dorlatoCalcLine.KeyIsOperator(e.KeyChar)) {
                     // An operator typed after the number starts a new operand line " op " below;
@@ -847,17 +846,17 @@ namespace dorlato.Controls {
                         LineInsert(CaretLine, " " + e.KeyChar + " ");
                         CaretCol = LineCurrent.Length;
                         Invalidate();
-                        yC = true;
+                        yHandled = true;
                     } else {
                         yReCalc = true; 
                     }
                 } else if (e.KeyChar == '=' && HandleCalculateRequest()) {
-                    yC = true;
+                    yHandled = true;
                     MoveCaret();
                     gnEqualCharPressTime = Environment.TickCount;
                 }
             }
-            if (!yC) {
+            if (!yHandled) {
                 LineCurrent.Insert(CaretCol, e.KeyChar.ToString());
                 DrawLine();
                 CaretCol++;
@@ -1070,13 +1069,13 @@ namespace dorlato.Controls {
                 this.Font = new Font("Courier New", nSize, FontStyle.Regular);
             }
             this.gnLineHeight = (int)(gfxTextMeasure.MeasureString("Alfqg!|°", this.Font).Height) + 2;
-            bool b = false;
+            bool yCaretVisible = false;
             if (this.Caret != null) {
-                b = this.Caret.Visible;
+                yCaretVisible = this.Caret.Visible;
                 this.Caret.Destroy();
             }
             this.Caret = new dorlatoCaret(this.gnLineHeight);
-            if (this.Focused && b) {
+            if (this.Focused && yCaretVisible) {
                 this.Caret.Create();
                 this.Caret.Visible = true;
             }
@@ -1113,11 +1112,10 @@ namespace dorlato.Controls {
             }
             gfx.FillRectangle(gxBrushGray, scrHoriz.Bounds.Right, scrVert.Bounds.Bottom, this.ClientSize.Width - scrHoriz.Bounds.Right - 1, this.ClientSize.Height - scrVert.Bounds.Bottom - 1);
             if (gyBorder) {
-                gfx.FillRectangle(gxBrushTextBlack, 0, 0, (int)(gnHiResFactor / 1.0), base.Bounds.Bottom);
-                gfx.FillRectangle(gxBrushTextBlack, 0, 0, base.Bounds.Right, (int)(gnHiResFactor / 1.0));
+                gfx.FillRectangle(gxBrushTextBlack, 0, 0, gnHiResFactor, base.Bounds.Bottom);
+                gfx.FillRectangle(gxBrushTextBlack, 0, 0, base.Bounds.Right, gnHiResFactor);
             }
-            Graphics gDC = e.Graphics;
-            gDC.DrawImage(imgContent, 0, 0);
+            e.Graphics.DrawImage(imgContent, 0, 0);
             gfx.Dispose();
             Caret.Visible = true;
         }
@@ -1135,12 +1133,12 @@ namespace dorlato.Controls {
         }
 
         protected void DrawLine(int i, Graphics gfx) {
-            dorlatoCalcLine xLine = (dorlatoCalcLine)this[i];
+            dorlatoCalcLine xLine = this[i];
             int y = (i-TopLine)*gnLineHeight;
             int x = -(int)(LeftChar*gfCharWidth);
             if (gyBorder) {
-                y += (int)(gnHiResFactor / 1);
-                x += (int)(gnHiResFactor / 1);
+                y += gnHiResFactor;
+                x += gnHiResFactor;
             }
             if (this.SelAvail && SelStartLine <= i && SelEndLine >= i) {
                 if (SelStartLine < i && SelEndLine > i) {
@@ -1276,7 +1274,7 @@ namespace dorlato.Controls {
         }
 
         /// <summary>
-        /// Sums the contiguous block of number lines containing nNumberLineIndex, then writes or
+        /// Sums the contiguous block of number lines containing nLineIndex, then writes or
         /// replaces the divider and total line below it; returns the index after the total, or
         /// LineCount - 1 when not in CalcPadMode.
         /// </summary>
@@ -1292,9 +1290,9 @@ namespace dorlato.Controls {
             if ((this[nLineIndex].Type != tLineType.ltNumber) && (nLineIndex < LineCount - 1)) {
                 nLineIndex++;
             }
-            // d collects the finished "+" and "-" terms and fResult holds the running term that
-            // "*", "/" and percents apply to, so 2 + 3 * 4 gives d = 2, fResult = 12, total 14.
-            double d = 0.0;
+            // fSum collects the finished "+" and "-" terms and fResult holds the running term that
+            // "*", "/" and percents apply to, so 2 + 3 * 4 gives fSum = 2, fResult = 12, total 14.
+            double fSum = 0.0;
             double fResult = 0.0;
             dorlatoCalcLine xL = this[nLineIndex];
             while (xL.Type == tLineType.ltNumber) {
@@ -1325,7 +1323,7 @@ namespace dorlato.Controls {
                             xL.PercentValue = fResult*(1.0 + xL.Value/100.0) - fResult;
                             fResult -= xL.PercentValue;
                         } else {
-                            d += fResult;
+                            fSum += fResult;
                             // A "-" line directly under a divider is a negative total that starts
                             // the next block: its value is negative when just calculated, and its
                             // magnitude once the line is parsed again.
@@ -1344,7 +1342,7 @@ namespace dorlato.Controls {
                             fResult *= 1.0 + xL.Value/100.0;
                             xL.PercentValue = fResult - xL.PercentValue;
                         } else {
-                            d += fResult;
+                            fSum += fResult;
                             fResult = xL.Value;
                         }
                         break;
@@ -1386,10 +1384,10 @@ namespace dorlato.Controls {
             // otherwise a new one is inserted.
             if (nLineIndex == LineCount || this[nLineIndex].Type != tLineType.ltNumber) {
                 dorlatoCalcLine xLine = new dorlatoCalcLine(this);
-                xLine.Value = (d + fResult);
+                xLine.Value = (fSum + fResult);
                 this.LineInsert(nLineIndex, xLine);
             } else if (this[nLineIndex].Type == tLineType.ltNumber) {
-                this[nLineIndex].Value = d + fResult;
+                this[nLineIndex].Value = fSum + fResult;
             }
             // The operator follows the total's sign, which DrawLine uses to paint negative totals
             // red.
@@ -1474,12 +1472,12 @@ namespace dorlato.Controls {
                 }
                 if (this[line].Type == tLineType.ltNumber) {
                     bool yTryRecalc = false;
-                    int tlPos = line - 1;
-                    if (tlPos >= 0 && this[tlPos].Type == tLineType.ltNumber) {
+                    int nNeighbourLine = line - 1;
+                    if (nNeighbourLine >= 0 && this[nNeighbourLine].Type == tLineType.ltNumber) {
                         yTryRecalc = true;
                     } else {
-                        tlPos = line + 1;
-                        if (tlPos < LineCount && this[tlPos].Type == tLineType.ltNumber) {
+                        nNeighbourLine = line + 1;
+                        if (nNeighbourLine < LineCount && this[nNeighbourLine].Type == tLineType.ltNumber) {
                             yTryRecalc = true;
                         }
                     }
