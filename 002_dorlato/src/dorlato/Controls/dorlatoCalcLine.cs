@@ -382,31 +382,31 @@ using System.Globalization;
 		public void FormatLine()
 		{
 			// Format line text (result of a percent calc.)
-			string sFormat1 = string.Format(gxEditRef.Format, Value);
+			string sFigure = string.Format(gxEditRef.Format, Value);
 
 			// The sign is dropped from the figure because the operator column in front of it
 			// already carries it.
-			if (sFormat1.Length > 0 && sFormat1[0] == '-')
-				sFormat1 = sFormat1.Substring(1, sFormat1.Length-1);
+			if (sFigure.Length > 0 && sFigure[0] == '-')
+				sFigure = sFigure.Substring(1, sFigure.Length-1);
 				
 			// Left-pads the unsigned figure with blanks to at least Feed + Decimals + 1
 			// characters, e.g. Feed 8 and Decimals 2 give a width of 11, so figures line up in one
 			// column.
-			for (int i=gxEditRef.Feed+gxEditRef.Decimals+1; sFormat1.Length < i; sFormat1=" " + sFormat1);
+			for (int nWidth=gxEditRef.Feed+gxEditRef.Decimals+1; sFigure.Length < nWidth; sFigure=" " + sFigure);
 
 			// put it into the line
 			Text.Remove(0, Text.Length);
 			Text.Append(" ");
 			Text.Append(Operator);
 			Text.Append(" ");
-			Text.Append(sFormat1);
+			Text.Append(sFigure);
 			if (gyIsPercent)
 			{
 				Text.Append('%');
 				// Only an empty comment or one that begins with PERCENT_PREFIX is replaced, so a
 				// user's own comment after a percent mark is kept; the length check guards the
 				// Substring.
-				if (Comment.Length == 0 || (Comment.Length > 2 && Comment.Substring(0, PERCENT_PREFIX.Length) == PERCENT_PREFIX))
+				if (Comment.Length == 0 || (Comment.Length > PERCENT_PREFIX.Length && Comment.Substring(0, PERCENT_PREFIX.Length) == PERCENT_PREFIX))
 				{
 					if (gxEditRef.ShowPercentValues)
 						Comment = PERCENT_PREFIX + Operator + string.Format(gxEditRef.Format, PercentValue);
