@@ -631,8 +631,8 @@ namespace calcPad
 			{
 				SizeF size = gfx.MeasureString(gasButtonText[nTextIndex], fntNumber);
 				gfx.DrawString(gasButtonText[nTextIndex], fntNumber, brsNumber,
-					(int)(nLeft + (nBtnWidth - (int)(size.Width)) / 2 + nPressedMargin),
-					(int)(nTop + (nBtnHeight - (int)(size.Height)) / 2 + nPressedMargin));
+					nLeft + (nBtnWidth - (int)(size.Width)) / 2 + nPressedMargin,
+					nTop + (nBtnHeight - (int)(size.Height)) / 2 + nPressedMargin);
 			}
 
 		}
@@ -858,12 +858,11 @@ namespace calcPad
 										   "1", "2", "3", dorlatoUtil.DecimalSeparator, "%","=" };
 			// set default size
 
-			int nHiResFactor = gnHiResFactor;
 			// Spans the full working-area width. The height has no caption bar and one extra
 			// hi-res unit.
 			Bounds = new Rectangle(Left, Top,
 				Screen.PrimaryScreen.WorkingArea.Width,
-				3 * gnMargin + (BUTTON_ROWS - 1) * gnButtonSpace + BUTTON_ROWS * gnButtonHeight + nHiResFactor);
+				3 * gnMargin + (BUTTON_ROWS - 1) * gnButtonSpace + BUTTON_ROWS * gnButtonHeight + gnHiResFactor);
 		}
 
 
@@ -937,7 +936,6 @@ namespace calcPad
 			// draw texts
 			if (nButtonCol >= 4 || nButtonCol == 3 && nButtonRow == 0)
 			{
-				int nHi = 0;
 				string sText = gasButtonText[nTextIndex];
 				if (sText == "Fn") { nTextIndex = 7; }
 				else if (sText == "/") { nTextIndex = 2; }
@@ -948,7 +946,7 @@ namespace calcPad
 				else if (sText == "=") { nTextIndex = 3; }
 				gfx.DrawImage(imglstButtonIcon.Images[nTextIndex],
 					new Rectangle(
-					nLeft + (nBtnWidth - gnButtonIconWidth) / 2 + nPressedMargin + nHi,
+					nLeft + (nBtnWidth - gnButtonIconWidth) / 2 + nPressedMargin,
 					nTop + (nBtnHeight - gnButtonIconHeight) / 2 + nPressedMargin,
 					gnButtonIconWidth, gnButtonIconHeight), 0, 0,
 					gnButtonIconWidth, gnButtonIconHeight,
@@ -958,8 +956,8 @@ namespace calcPad
 			{
 				SizeF size = gfx.MeasureString(gasButtonText[nTextIndex], fntNumber);
 				gfx.DrawString(gasButtonText[nTextIndex], fntNumber, brsNumber,
-					(int)(nLeft + (nBtnWidth - (int)(size.Width)) / 2 + nPressedMargin),
-					(int)(nTop + (nBtnHeight - (int)(size.Height)) / 2 + nPressedMargin));
+					nLeft + (nBtnWidth - (int)(size.Width)) / 2 + nPressedMargin,
+					nTop + (nBtnHeight - (int)(size.Height)) / 2 + nPressedMargin);
 			}
 
 		}
@@ -1092,11 +1090,11 @@ namespace calcPad
 			// override button size
 			gnButtonSpace = 3 * gnHiResFactor;
 			// Adds six extra hi-res units to the height.
-			int nHi = 6 * gnHiResFactor;
+			int nExtraHeight = 6 * gnHiResFactor;
 			// set default size
 			Bounds = new Rectangle(Left, Top,
 				2 * gnMargin + (BUTTON_COLS - 1) * gnButtonSpace + BUTTON_COLS*gnButtonWidth,
-				gnBarHeight + 3 * gnMargin + (BUTTON_ROWS - 1) * gnButtonSpace + BUTTON_ROWS * gnButtonHeight+nHi);
+				gnBarHeight + 3 * gnMargin + (BUTTON_ROWS - 1) * gnButtonSpace + BUTTON_ROWS * gnButtonHeight+nExtraHeight);
 		}
 
 
@@ -1191,8 +1189,8 @@ namespace calcPad
 			{
 				SizeF size = gfx.MeasureString(gasButtonText[nTextIndex], fntNumber);
 				gfx.DrawString(gasButtonText[nTextIndex], fntNumber, brsNumber,
-					(int)(nLeft + (nBtnWidth - (int)(size.Width)) / 2 + nPressedMargin),
-					(int)(nTop + (nBtnHeight - (int)(size.Height)) / 2 + nPressedMargin));
+					nLeft + (nBtnWidth - (int)(size.Width)) / 2 + nPressedMargin,
+					nTop + (nBtnHeight - (int)(size.Height)) / 2 + nPressedMargin);
 			}
 
 		}

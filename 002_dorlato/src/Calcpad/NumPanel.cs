@@ -85,7 +85,6 @@ namespace calcPad
 			// resize
 			base.OnResize(e);
 
-			int nHiResFactor = dorlatoUtil.HiResFactor;
 			int nRestWidth;
 			int nButtonWidth;
 			int nLeft, nWidth;

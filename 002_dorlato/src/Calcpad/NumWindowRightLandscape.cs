@@ -153,7 +153,7 @@ namespace calcPad
 				nOffset = gnHiResFactor * -1;
 			}
 
-			gfx.DrawImage((Image)lstBitmap[nImg], nLeft, nTop);
+			gfx.DrawImage(lstBitmap[nImg], nLeft, nTop);
 
 			// Operator keys sit in the right column and top row and are drawn as icons; the text
 			// is mapped to an icon index.
@@ -205,7 +205,7 @@ namespace calcPad
 			// mouse up.
 			if(dorlatoUtil.IsPointInRectangle(e.X, e.Y, rectCloseButton))
 			{
-				gnPressedToolButtonID = 1;
+				gnPressedToolButtonID = BUTTON_CLOSE;
 				Graphics gfx = CreateGraphics();
 				gfx.FillRectangle(brsCaptionBack, rectCloseButton);
 				gfx.DrawImage(imglstButtonIcon.Images[13], rectCloseButton,
@@ -238,22 +238,22 @@ namespace calcPad
 			}
 
 			Point p = CoordToButton(e.X, e.Y);
-			bool inRedraw = false;
+			bool yOldCurrButtonNeedsRedraw = false;
 
 			if(gptOldCurButton.X == p.X && gptOldCurButton.Y == p.Y)
 			{
 				// Redraw only when the pressed state actually changes.
-				inRedraw = gptCurButton.X < 0;
+				yOldCurrButtonNeedsRedraw = gptCurButton.X < 0;
 				gptCurButton.X = p.X;
 				gptCurButton.Y = p.Y;
 			}
 			else
 			{
-				inRedraw = gptCurButton.X >= 0;
+				yOldCurrButtonNeedsRedraw = gptCurButton.X >= 0;
 				gptCurButton.X = gptCurButton.Y = -1;
 			}
 
-			if(inRedraw && gptOldCurButton.X >= 0 && gptOldCurButton.Y >= 0)
+			if(yOldCurrButtonNeedsRedraw && gptOldCurButton.X >= 0 && gptOldCurButton.Y >= 0)
 				DrawButton(gptOldCurButton.X, gptOldCurButton.Y);
 		}
 
@@ -267,7 +267,7 @@ namespace calcPad
 			{
 				OnNumButtonClicked();
 			}
-			else if(dorlatoUtil.IsPointInRectangle(e.X, e.Y, rectCloseButton) && gnPressedToolButtonID == 1)
+			else if(dorlatoUtil.IsPointInRectangle(e.X, e.Y, rectCloseButton) && gnPressedToolButtonID == BUTTON_CLOSE)
 			{
 				OnCloseButtonClicked();
 			}
