@@ -103,10 +103,10 @@ namespace calcPad
 			// Aendere Items
 			for(int i = 0; i < cboFontSize.Items.Count; i++)
 			{
-				string tSize = (string)cboFontSize.Items[i];
+				string sSize = (string)cboFontSize.Items[i];
 				// Items are numeric strings; if the stored size is not in the list, the first
 				// entry is selected below.
-				if(Convert.ToInt32(tSize) == Config.FontSize)
+				if(Convert.ToInt32(sSize) == Config.FontSize)
 				{
 					cboFontSize.SelectedIndex = i;
 					break;

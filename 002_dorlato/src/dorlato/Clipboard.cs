@@ -13,13 +13,13 @@ namespace dorlato
     {
         // --- Consts
 
-        const int GMEM_FIXED = 0;
+        const int LMEM_FIXED = 0;
         const int LMEM_ZEROINIT = 0x40;
         /// <summary>
         /// 0x40 | 0 asks for fixed memory filled with zeros, so the two bytes after the copied text
         /// form the string terminator.
         /// </summary>
-        const int LPTR = (LMEM_ZEROINIT | GMEM_FIXED);
+        const int LPTR = (LMEM_ZEROINIT | LMEM_FIXED);
 
         // --- DLL Import functions
 
@@ -139,7 +139,7 @@ namespace dorlato
             // Example: "abc" takes (3 + 1) * 2 = 8 bytes, six for the text and two for the zero
             // terminator.
             int nBytes = (s.Length + 1) * 2;
-            IntPtr ptrMem = LocalAlloc((uint)LPTR, (uint)nBytes);
+            IntPtr ptrMem = LocalAlloc(LPTR, (uint)nBytes);
             byte[] abText = Encoding.Unicode.GetBytes(s);
             Marshal.Copy(abText, 0, ptrMem, abText.Length);
             return ptrMem;
