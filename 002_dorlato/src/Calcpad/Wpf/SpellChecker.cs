@@ -452,8 +452,7 @@ internal static class SpellChecker
 
             if (i > wordStart)
             {
-                var word = wordStart;
-                if (!IsCorrect(span.Slice(word, i - word).ToString()))
+                if (!IsCorrect(span.Slice(wordStart, i - wordStart).ToString()))
                     (errors ??= []).Add((start + wordStart, i - wordStart));
             }
         }
